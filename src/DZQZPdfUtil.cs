@@ -491,6 +491,25 @@ namespace DZQZ
 
             log.Info("结束获取签章图片...");
 
+            // The key is opened and logged in to here with the given PIN, container and provider.
+            IntPtr hProv = IntPtr.Zero;
+            int ret = CryptBase.CryptoUtils.Crypt_OpenDevice(ref hProv, container, provider, (uint)dwProvType, 0);
+            if (ret == 0)
+            {
+                ret = CryptBase.CryptoUtils.Crypt_Login(hProv, password);
+            }
+            if (ret != 0)
+            {
+                StringBuilder errMsg = new StringBuilder("", 256);
+                CryptBase.CryptoUtils.Crypt_GetErrorMsg(ret, errMsg, 256);
+                CryptBase.CryptoUtils.Crypt_CloseDevice(hProv);
+                code = ret;
+                msg = "打开或登录密码设备失败：" + errMsg.ToString();
+                log.Error(msg);
+                return code;
+            }
+            SaveValue.inthProv = hProv.ToInt64();
+
             iText7SignUtil obj = new iText7SignUtil();
             try
             {
@@ -516,6 +535,10 @@ namespace DZQZ
             catch (MyException ex)
             {
                 msg = "异常:" + ex.Message;
+            }
+            finally
+            {
+                CryptBase.CryptoUtils.Crypt_CloseDevice(hProv);
             }
 
             return code;
@@ -711,11 +734,8 @@ namespace DZQZ
                  if (code == 0)
                 {
 
-                    // This log line runs before outfileBase64Str is assigned, so it reports the
-                    // length of the "" set earlier, which is always 0, and not the length of the
-                    // result.
-                    log.Fatal("签章成功，len:" + SaveValue.outFileStream.Length.ToString() + ",outfileBase64Str.len:"+ outfileBase64Str.Length.ToString());
                     outfileBase64Str = Convert.ToBase64String(SaveValue.outFileStream);
+                    log.Fatal("签章成功，len:" + SaveValue.outFileStream.Length.ToString() + ",outfileBase64Str.len:"+ outfileBase64Str.Length.ToString());
                 }
                 else
                 {
@@ -758,9 +778,8 @@ namespace DZQZ
             msg = "";
             log.Info("开始验证签章sign...");
             iText7SignUtil obj = new iText7SignUtil();
-            // This returns 0 as Item1 even when verification fails or no seal is found. The real
-            // status is left in the static code field, and Item2 always holds the JSON list, even
-            // when it is empty.
+            // Item1 is the status also left in the static code field, and Item2 always holds the
+            // JSON list, even when it is empty.
             List<string> titlestr = obj.verifyPdfTmpEx(filePath, out code);
             // An empty list overrides whatever code the verifier returned and sets 650.
             if (titlestr.Count == 0)
@@ -778,7 +797,7 @@ namespace DZQZ
             }
             log.Debug("result:" + result);
             log.Info("结束验证签章sign...");
-            return Tuple.Create(0, result);
+            return Tuple.Create(code, result);
         }
 
         /// <summary>
@@ -869,12 +888,10 @@ namespace DZQZ
 
                 int keyCount = 0;
                 string prepage = "";
+                // n counts the matches on a page: 1, 2, 3, and 1 again on the next page.
+                int overlapnum = 1;
                 foreach (var item in resultList)
                 {
-                    // Since overlapnum is set to 1 at the start of every pass, n is at most 2: it
-                    // is 2 whenever an entry shares a page with the entry just before it, and 1
-                    // otherwise. So a third match on the same page is also reported as 2.
-                    int overlapnum = 1;
 
                     String x = item.getX().ToString();
                     String y = item.getY().ToString();
@@ -1001,9 +1018,10 @@ namespace DZQZ
                     log.Error(msg);
                     code = -1;
                 }
-                // msg is overwritten with result even after failure, so the failure text set just
-                // above never reaches the caller.
-                msg = result;
+                else
+                {
+                    msg = result;
+                }
             }
             catch (Exception ex)
             {
@@ -1055,7 +1073,10 @@ namespace DZQZ
                     log.Error(msg);
                     code =  -1;
                 }
-                msg = result;
+                else
+                {
+                    msg = result;
+                }
             }
             catch (Exception ex)
             {
@@ -1084,10 +1105,10 @@ namespace DZQZ
             log.Debug("x:" + x.ToString() + "y:" + y.ToString());
             log.Debug("num:" + num.ToString());
             log.Debug("overlapNum" + overlapNum.ToString());
-            // Returns 1 without setting code or msg, so GetErrCode still reports 0 after this
-            // rejection.
             if (overlapNum > num) {
-                log.Info(string.Format("overlapNum（{0}） 不能 大于 num({1}) ",overlapNum,num));
+                msg = string.Format("overlapNum（{0}） 不能 大于 num({1}) ",overlapNum,num);
+                log.Info(msg);
+                code = 1;
                 return 1;
             }
 
@@ -1188,11 +1209,12 @@ namespace DZQZ
 
 
 
-            // Guards num, the number of pages per seal, against zero or negative values. Returns 1
-            // without updating code, as in SignaturePagingSealEx.
+            // Guards num, the number of pages per seal, against zero or negative values.
             if (num <= 0)
             {
-                log.Info(" 参数 \" 多少页显示一个印章\"  不能为 0");
+                msg = " 参数 \" 多少页显示一个印章\"  不能为 0";
+                log.Info(msg);
+                code = 1;
                 return 1;
             }
 
@@ -1347,8 +1369,8 @@ namespace DZQZ
         /// <returns>0:成功 非0：失败 string:结果消息</returns>
         public Tuple<int, String> DeleteSeal(String pdfFile, int flag, List<String> signatureName, String outFilePath, int type)
         {
-            // The static code is reset here, but the result the caller receives is tempResult. The
-            // static code changes only in the catch.
+            // The static code is reset here and takes the status of tempResult, which the caller
+            // receives.
             code = 0;
             msg = "";
 
@@ -1377,6 +1399,7 @@ namespace DZQZ
 
                 if (tempResult.Item1 != 0)
                 {
+                    code = tempResult.Item1;
                     msg = tempResult.Item2;
                     log.Error(msg);
                 }
@@ -1424,6 +1447,7 @@ namespace DZQZ
 
                 if (tempResult.Item1 != 0)
                 {
+                    code = tempResult.Item1;
                     msg = tempResult.Item2;
                     log.Error(msg);
                 }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 
-using Com.Mlq.SM;
 using iText.Kernel.Pdf;
 using iText.Signatures;
 using Org.BouncyCastle.Crypto.Digests;

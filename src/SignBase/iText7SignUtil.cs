@@ -9,7 +9,8 @@ using iText.Kernel.Pdf.Canvas.Parser.Listener;
 using iText.Layout;
 using iText.Signatures;
 using Newtonsoft.Json;
-using signUtil;
+using static DZQZ.SignBase.signUtil;
+using RenderingMode = iText.Signatures.PdfSignatureAppearance.RenderingMode;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -549,7 +550,7 @@ namespace DZQZ.SignBase
                 int leftSign = totalPage % fgNum;
                 int allSingNum = totalPage / fgNum;
                 int i = 1;
-                List<byte[]> imgList = ImageManager.CutImage(imgFileData, fgNum); 
+                List<byte[]> imgList = TransImageOpacity.CutImage(imgFileData, fgNum); 
                 Document document = new Document(pdfDoc);
                 for (int j = 1; j <= allSingNum; j++)
                 {
@@ -588,7 +589,7 @@ namespace DZQZ.SignBase
                 }
                 if (leftSign != 0)
                 {
-                    List<byte[]> imgList2 = ImageManager.CutImage(imgFileData, leftSign + overlapNum);
+                    List<byte[]> imgList2 = TransImageOpacity.CutImage(imgFileData, leftSign + overlapNum);
                     i = i - overlapNum;
                     for (int k = 0; k < imgList2.Count; k++)
                     {
@@ -750,7 +751,7 @@ namespace DZQZ.SignBase
                         return false;
                     }
                 }
-                List<byte[]> imgList = ImageManager.CutImage(imgFileData, fgNum); 
+                List<byte[]> imgList = TransImageOpacity.CutImage(imgFileData, fgNum); 
                 Document document = new Document(pdfDoc);
                 string date = "_" + System.DateTime.Now.ToString("yyyy-MM-dd h:mm:ss:");
                 DZQZPdfUtil.log.Info("签名域时间为："+ date);
@@ -808,7 +809,7 @@ namespace DZQZ.SignBase
                     {
                         leftSign = (leftSign % 2 + leftSign / 2);
                     }
-                    List<byte[]> imgList2 = ImageManager.CutImage(imgFileData, leftSign + overlapNum);
+                    List<byte[]> imgList2 = TransImageOpacity.CutImage(imgFileData, leftSign + overlapNum);
                     i = i - overlapNum;
                     for (int k = 0; k < imgList2.Count; k++)
                     {
@@ -963,7 +964,7 @@ namespace DZQZ.SignBase
                 int leftSign = totalPage % fgNum;
                 int allSingNum = totalPage / fgNum;
                 int i = 1;
-                List<byte[]> imgList = ImageManager.CutImage(imgFileData, fgNum); 
+                List<byte[]> imgList = TransImageOpacity.CutImage(imgFileData, fgNum); 
                 Document document = new Document(pdfDoc);
                 for (int j = 1; j <= allSingNum; j++)
                 {
@@ -996,7 +997,7 @@ namespace DZQZ.SignBase
                 }
                 if (leftSign != 0)
                 {
-                    List<byte[]> imgList2 = ImageManager.CutImage(imgFileData, leftSign);
+                    List<byte[]> imgList2 = TransImageOpacity.CutImage(imgFileData, leftSign);
                     for (int k = 0; k < imgList2.Count; k++)
                     {
                         ImageData imageData = ImageDataFactory.Create(imgList2[k]);
@@ -1131,7 +1132,7 @@ namespace DZQZ.SignBase
                 int leftSign = totalPage % fgNum;
                 int allSingNum = totalPage / fgNum;
                 int i = 1;
-                List<byte[]> imgList = ImageManager.CutImage(imgFileData, fgNum);
+                List<byte[]> imgList = TransImageOpacity.CutImage(imgFileData, fgNum);
                 for (int j = 1; j <= allSingNum; j++)
                 {
                     for (int k = 0; k < imgList.Count; k++)
@@ -1234,14 +1235,14 @@ namespace DZQZ.SignBase
                 {
                     byte[] originData = getOriginData(pdfReader, signatureUtil, signedName);
                     byte[] signData = getSignData(signatureUtil, signedName);
-                    resMsg = signUtil.signUtil.VerifySignData(originData, signData);
+                    resMsg = signUtil.VerifySignData(originData, signData);
                 }
 
                 return resMsg;
             }
             catch (IOException e)
             {
-                signUtil.signUtil.VerifySealResult verifyResult = new signUtil.signUtil.VerifySealResult();
+                signUtil.VerifySealResult verifyResult = new signUtil.VerifySealResult();
                 verifyResult.errCode = 999;
                 verifyResult.errMssage = "验证签名时发生异常!" + e.Message;
                 return JsonConvert.SerializeObject(verifyResult);
@@ -1291,7 +1292,7 @@ namespace DZQZ.SignBase
                     byte[] originData = getOriginData(pdfReader, signatureUtil, signedName);
                     byte[] signDataTmp = getSignData(signatureUtil, signedName);
                     byte[] signData = CutTail(signDataTmp);
-                    verifRes = signUtil.signUtil.VerifyQZ(originData, signData, algType);
+                    verifRes = signUtil.VerifyQZ(originData, signData, algType);
                     resList.Add(verifRes);
                 }
                 pdfDoc.Close();
@@ -1300,7 +1301,7 @@ namespace DZQZ.SignBase
             }
             catch (IOException e)
             {
-                signUtil.signUtil.VerifySealResult verifyResult = new signUtil.signUtil.VerifySealResult();
+                signUtil.VerifySealResult verifyResult = new signUtil.VerifySealResult();
                 verifyResult.errCode = 999;
                 verifyResult.errMssage = "发生IOException!" + e.Message;
                 DZQZPdfUtil.code = 999;
@@ -1355,7 +1356,7 @@ namespace DZQZ.SignBase
                     byte[] originData = getOriginData(pdfReader, signatureUtil, signedName);
                     byte[] signDataTmp = getSignData(signatureUtil, signedName);
                     byte[] signData = CutTail(signDataTmp);
-                    resMsg = signUtil.signUtil.VerifyQZ(originData, signData, algType);
+                    resMsg = signUtil.VerifyQZ(originData, signData, algType);
                     resList.Add(resMsg);
                 }
                 pdfDoc.Close();
@@ -1364,7 +1365,7 @@ namespace DZQZ.SignBase
             }
             catch (IOException e)
             {
-                signUtil.signUtil.VerifySealResult verifyResult = new signUtil.signUtil.VerifySealResult();
+                signUtil.VerifySealResult verifyResult = new signUtil.VerifySealResult();
                 verifyResult.errCode = 999;
                 verifyResult.errMssage = "发生IOException!" + e.Message;
                 DZQZPdfUtil.code = 999;
@@ -1387,13 +1388,17 @@ namespace DZQZ.SignBase
                 PdfDocument pdfDoc = new PdfDocument(pdfReader);
                 SignatureUtil signatureUtil = new SignatureUtil(pdfDoc);
                 IList<String> namesList = signatureUtil.GetSignatureNames();
+                foreach (string signedName in namesList)
+                {
+                    resList.Add(GetSignNameInfo(signedName, pdfReader, signatureUtil));
+                }
                 pdfDoc.Close();
                 pdfReader.Close();
                 code = 0;
             }
             catch (IOException e)
             {
-                signUtil.signUtil.VerifySealResult verifyResult = new signUtil.signUtil.VerifySealResult();
+                signUtil.VerifySealResult verifyResult = new signUtil.VerifySealResult();
                 verifyResult.errCode = 999;
                 verifyResult.errMssage = "发生IOException!" + e.Message;
                 DZQZPdfUtil.code = 999;
@@ -1510,7 +1515,7 @@ namespace DZQZ.SignBase
             byte[] originData = getOriginData(pdfReader, signatureUtil, signedName);
             byte[] signDataTmp = getSignData(signatureUtil, signedName);
             byte[] signData = CutTail(signDataTmp);
-            return signUtil.signUtil.VerifyQZ(originData, signData, algType);
+            return signUtil.VerifyQZ(originData, signData, algType);
         }
         public byte[] CutTail(byte[] byList)
         {

@@ -1,4 +1,4 @@
-using Com.Mlq.SM;
+using Org.BouncyCastle.Crypto.Digests;
 using DZQZ.CryptBase;
 using Newtonsoft.Json;
 using System;
