@@ -10,6 +10,22 @@ namespace DZQZ.Tests
     /// <summary>Files the tests are run on, made fresh for each test.</summary>
     static class TestFiles
     {
+        /// <summary>
+        /// A program's base folder ends with a separator, and the verifier appends DZQZCert\ to it;
+        /// the test domain that xunit makes under Mono has none, so the tests, as the calling
+        /// program, give it one.
+        /// </summary>
+        static TestFiles()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            if (!dir.EndsWith("/"))
+            {
+                var setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy",
+                    System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(AppDomain.CurrentDomain);
+                setup.ApplicationBase = dir + "/";
+            }
+        }
+
         /// <summary>A PDF with one page per text.</summary>
         public static byte[] Pdf(params string[] pageTexts)
         {
