@@ -119,16 +119,22 @@ namespace DZQZ.Tests
             string qzList = "[{\"yz\":\"" + seal + "\",\"pageNum\":\"1\",\"x\":\"100\",\"y\":\"100\"},"
                           + "{\"yz\":\"" + seal + "\",\"pageNum\":\"2\",\"x\":\"300\",\"y\":\"200\"}]";
             IntPtr h = Key.Open();
+            var log = new log4net.Appender.MemoryAppender();
+            var repository = log4net.LogManager.GetRepository(typeof(DZQZPdfUtil).Assembly);
+            log4net.Config.BasicConfigurator.Configure(repository, log);
             try
             {
                 Assert.Equal(0, util.SignatureStampEx1(TestFiles.PdfBase64("one", "two"), h.ToInt64(), qzList));
+                string logged = log.GetEvents().Select(e => e.RenderedMessage).Single(m => m.StartsWith("签章成功"));
+                repository.ResetConfiguration();
+                Assert.EndsWith("outfileBase64Str.len:" + util.GetOutFile().Length, logged);
                 Assert.Equal(0, util.VerifyStampEx(util.GetOutFile()));
                 AssertAllUnchanged(util.GetErrMsg(), 2);
 
                 Assert.Equal(60, util.SignatureStampEx1("abcde", h.ToInt64(), qzList));
                 Assert.Equal(60, util.SignatureStampEx1(TestFiles.PdfBase64("one"), h.ToInt64(), "[]"));
             }
-            finally { DZQZ.CryptBase.CryptoUtils.Crypt_CloseDevice(h); }
+            finally { repository.ResetConfiguration(); DZQZ.CryptBase.CryptoUtils.Crypt_CloseDevice(h); }
         }
 
         [Fact]
