@@ -30,7 +30,7 @@ namespace DZQZ.Tests
             int code = util.GetSealImg(Convert.ToBase64String(Encoding.ASCII.GetBytes("no seal here")), 0);
             Assert.NotEqual(0, code);
             Assert.Equal(code, util.GetErrCode());
-            Assert.False(string.IsNullOrEmpty(util.GetErrMsg()));
+            Assert.Contains("电子印章结构错误", util.GetErrMsg());
         }
 
         [Fact]

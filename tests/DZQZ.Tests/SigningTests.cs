@@ -183,7 +183,7 @@ namespace DZQZ.Tests
         {
             string seal = Key.Seal();
             Assert.Equal(new[] { 1, 2, 3 }, PagingSeal((h, pdf, o) => util.SignaturePagingSeal(h, pdf, 1, seal, o, 400, 300, 3)));
-            Assert.Equal(new[] { 1, 2, 3 }, PagingSeal((h, pdf, o) => util.SignaturePagingSealEx(h, pdf, 1, seal, o, 400, 300, 3, 0)));
+            Assert.Equal(new[] { 1, 2, 3 }, PagingSeal((h, pdf, o) => util.SignaturePagingSealEx(h, pdf, 1, seal, o, 400, 300, 2, 1)));
             Assert.Equal(new[] { 1, 2, 3 }, PagingSeal((h, pdf, o) => util.SignaturePagingSealEx2(0, h, pdf, 1, seal, o, 400, 300, 3, 0)));
             Assert.Equal(new[] { 1, 3 }, PagingSeal((h, pdf, o) => util.SignaturePagingSealEx2(1, h, pdf, 1, seal, o, 400, 300, 2, 0)));
             Assert.Equal(new[] { 2 }, PagingSeal((h, pdf, o) => util.SignaturePagingSealEx2(2, h, pdf, 1, seal, o, 400, 300, 1, 0)));
