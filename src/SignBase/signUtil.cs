@@ -534,6 +534,7 @@ namespace DZQZ.SignBase
                 }
                 vsr.eDate = dateStr;
                 DZQZPdfUtil.log.Info("验证签章成功");
+                vsr.errMssage = "验证成功！";
                 break;
             }
 

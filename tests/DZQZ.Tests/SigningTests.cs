@@ -101,6 +101,7 @@ namespace DZQZ.Tests
             JObject rsa = Results(util.GetErrMsg()).Single();
             Assert.Equal(0, (int)rsa["errCode"]);
             Assert.Equal("本文档自签章以来未被修改！", (string)rsa["resultStr"]);
+            Assert.Equal("验证成功！", (string)rsa["errMssage"]);
         }
 
         [Fact]
