@@ -197,6 +197,7 @@ namespace DZQZ
             }
             catch (MyException ex)
             {
+                code = -1;
                 msg = "异常:" + ex.Message;
             }
             System.GC.Collect();
@@ -290,6 +291,7 @@ namespace DZQZ
             }
             catch (MyException ex)
             {
+                code = -1;
                 msg = "异常:" + ex.Message;
             }
             System.GC.Collect();
@@ -375,6 +377,7 @@ namespace DZQZ
             }
             catch (MyException ex)
             {
+                code = -1;
                 msg = "异常:" + ex.Message;
             }
             System.GC.Collect();
@@ -420,6 +423,7 @@ namespace DZQZ
             }
             catch (MyException ex)
             {
+                code = -1;
                 msg = "异常:" + ex.Message;
             }
             System.GC.Collect();
@@ -534,6 +538,7 @@ namespace DZQZ
             }
             catch (MyException ex)
             {
+                code = -1;
                 msg = "异常:" + ex.Message;
             }
             finally
@@ -711,8 +716,7 @@ namespace DZQZ
 
                         // Each seal is applied to the output of the previous one, so the seals
                         // pile up in list order. With three items, item 2 signs the bytes that
-                        // item 1 produced. A failed item leaves pdfFileData unchanged, and the
-                        // next item signs that earlier document.
+                        // item 1 produced. A failed item ends the list with code -1.
                         pdfFileData = SaveValue.outFileStream;
 
                         SaveValue.againSign = false;
@@ -723,6 +727,7 @@ namespace DZQZ
                     {
                         code = -1;
                         msg = "签名失败:" + titlestr;
+                        break;
                     }
                     log.Info("结束签章sign...");
                     #endregion
@@ -746,6 +751,7 @@ namespace DZQZ
             }
             catch (MyException ex)
             {
+                code = -1;
                 msg = "异常:" + ex.Message;
                 log.Error(msg);
             }           
@@ -1170,6 +1176,7 @@ namespace DZQZ
             }
             catch (MyException ex)
             {
+                code = -1;
                 msg = "异常:" + ex.Message;
             }
             System.GC.Collect();
@@ -1273,6 +1280,7 @@ namespace DZQZ
             }
             catch (MyException ex)
             {
+                code = -1;
                 msg = "异常:" + ex.Message;
             }
             System.GC.Collect();
@@ -1351,6 +1359,7 @@ namespace DZQZ
             }
             catch (MyException ex)
             {
+                code = -1;
                 msg = "异常:" + ex.Message;
             }
             System.GC.Collect();
@@ -1475,12 +1484,12 @@ namespace DZQZ
             // The Win32 call is made only on NT-family platforms, where kernel32 provides it.
             if (Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
-                SetProcessWorkingSetSize(System.Diagnostics.Process.GetCurrentProcess().Handle, -1, -1);
+                SetProcessWorkingSetSize(System.Diagnostics.Process.GetCurrentProcess().Handle, (IntPtr)(-1), (IntPtr)(-1));
             }
         }
 
         [DllImport("kernel32.dll")]
-        public static extern int SetProcessWorkingSetSize(IntPtr process, int minSize, int maxSize);
+        public static extern int SetProcessWorkingSetSize(IntPtr process, IntPtr minSize, IntPtr maxSize);
 
     }
 

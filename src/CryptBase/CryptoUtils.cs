@@ -515,7 +515,7 @@ namespace DZQZ.CryptBase
         );
 
         [DllImport("Cryptlib.dll", CharSet = CharSet.Ansi)]
-        public static extern string Err2Str
+        public static extern IntPtr Err2Str
         (
             int nErr,
             [In, Out, MarshalAs(UnmanagedType.LPStr)] StringBuilder pBuf,
@@ -705,8 +705,9 @@ namespace DZQZ.CryptBase
         );
 
         /// <summary>
-        /// This struct is passed by ref to Crypt_SoftVerifySignedData. It holds a count, a byte
-        /// array and an int array of lengths.
+        /// This struct is passed by ref to Crypt_SoftVerifySignedData. It holds a count, a pointer
+        /// to the root certificates' bytes and a pointer to an int array of their lengths, both
+        /// pinned by the caller.
         /// </summary>
         public struct RootCertList
         {
@@ -715,8 +716,8 @@ namespace DZQZ.CryptBase
             /// Crypt_SoftVerifySignedDataEx.
             /// </summary>
             public int pathLength;
-            public byte[] pRootCert;
-            public int[] pRootCertLen;
+            public IntPtr pRootCert;
+            public IntPtr pRootCertLen;
         }
     }
 }

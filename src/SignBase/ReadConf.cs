@@ -55,6 +55,7 @@ namespace DZQZ.SignBase
                     conf.AppSettings.Settings[key].Value = value;
                 }
                 conf.Save();
+                ConfigurationManager.RefreshSection("appSettings");
                 return true;
             }
             catch
@@ -84,6 +85,7 @@ namespace DZQZ.SignBase
                     }
                 }
                 conf.Save();
+                ConfigurationManager.RefreshSection("appSettings");
                 return true;
             }
             catch

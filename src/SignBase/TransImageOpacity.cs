@@ -27,7 +27,9 @@ namespace DZQZ.SignBase
                 }
             }
 
-            return BitmapToBytes(newBitmap);
+            byte[] result = BitmapToBytes(newBitmap);
+            newBitmap.Dispose();
+            return result;
         }
 
 
@@ -71,6 +73,10 @@ namespace DZQZ.SignBase
                 {
                     image.Save(ms, ImageFormat.Icon);
                 }
+                else
+                {
+                    image.Save(ms, ImageFormat.Png);
+                }
                 byte[] buffer = new byte[ms.Length];
                 //Image.Save()会改变MemoryStream的Position，需要重新Seek到Begin
                 ms.Seek(0, SeekOrigin.Begin);
@@ -109,9 +115,9 @@ namespace DZQZ.SignBase
                 {
                     Image img = null;
                     filename_param = h + "," + w + ".png";
-                    if (w == decimal.Subtract(column, 1) && imageset.Height % column != 0)//最后一列，判断是否除不尽
+                    if (w == decimal.Subtract(column, 1) && imageset.Width % column != 0)//最后一列，判断是否除不尽
                     {
-                        img = new Bitmap(width + imageset.Width % column, height + imageset.Height % column);
+                        img = new Bitmap(width + imageset.Width % column, height + imageset.Height % row);
                     }
                     else
                     {
@@ -131,9 +137,9 @@ namespace DZQZ.SignBase
                     }
                     if (w == decimal.Subtract(column, 1))//最后一列，判断是否除不尽
                     {
-                        if (imageset.Height % column != 0)
+                        if (imageset.Width % column != 0)
                         {
-                            for (int temp = width + imageset.Height % column; i < temp; i++)
+                            for (int temp = width + imageset.Width % column; i < temp; i++)
                             {
                                 for (j = 0; j < height; j++)
                                 {
@@ -146,10 +152,12 @@ namespace DZQZ.SignBase
                         }
                     }
                     byte[] imgByte = BitmapToBytes((Bitmap)img);
+                    img.Dispose();
 					retList.Add(imgByte);
                 }
             }
 
+            imageset.Dispose();
             return retList;
         }
     }

@@ -180,6 +180,8 @@ namespace DZQZ.SignBase
                     {
                         resMsg = "解析xy失败";
                         DZQZPdfUtil.log.Error(resMsg);
+                        pdfDoc.Close();
+                        pdfReader.Close();
                         return false;
                     }
                     Rectangle rect = new Rectangle(x, y, imgWidth, imgHeight);
@@ -308,6 +310,8 @@ namespace DZQZ.SignBase
                     {
                         resMsg = "解析xy失败";
                         DZQZPdfUtil.log.Error(resMsg);
+                        pdfDoc.Close();
+                        pdfReader.Close();
                         return false;
                     }
                     Rectangle rect = new Rectangle(x, y, imgWidth, imgHeight);
@@ -547,8 +551,8 @@ namespace DZQZ.SignBase
                 int fgNum = SaveValue.fgNum;
                 PdfAcroForm form = PdfAcroForm.GetAcroForm(pdfDoc, true);
                 int totalPage = pdfDoc.GetNumberOfPages();
-                int leftSign = totalPage % fgNum;
-                int allSingNum = totalPage / fgNum;
+                int leftSign = (totalPage - overlapNum) % (fgNum - overlapNum);
+                int allSingNum = (totalPage - overlapNum) / (fgNum - overlapNum);
                 int i = 1;
                 List<byte[]> imgList = TransImageOpacity.CutImage(imgFileData, fgNum); 
                 Document document = new Document(pdfDoc);
@@ -583,11 +587,14 @@ namespace DZQZ.SignBase
                         Rectangle rect = new Rectangle(x, y, imgWidth, imgHeight);
                         PdfSignatureFormField signature = PdfFormField.CreateSignature(pdfDoc, rect);
                         signature.SetFieldName("Signature" + i.ToString());
-                        form.AddField(signature, pdfDoc.GetPage(i));
+                        if (j == 1 || k >= overlapNum)
+                        {
+                            form.AddField(signature, pdfDoc.GetPage(i));
+                        }
                         i++;
                     }
                 }
-                if (leftSign != 0)
+                if (leftSign != 0 || allSingNum == 0)
                 {
                     List<byte[]> imgList2 = TransImageOpacity.CutImage(imgFileData, leftSign + overlapNum);
                     i = i - overlapNum;
@@ -613,7 +620,10 @@ namespace DZQZ.SignBase
                         Rectangle rect = new Rectangle(x, y, imgWidth, imgHeight);
                         PdfSignatureFormField signature = PdfFormField.CreateSignature(pdfDoc, rect);
                         signature.SetFieldName("Signature" + i.ToString());
-                        form.AddField(signature, pdfDoc.GetPage(i));
+                        if (k >= overlapNum)
+                        {
+                            form.AddField(signature, pdfDoc.GetPage(i));
+                        }
                         i++;
                     }
                 }
@@ -723,8 +733,8 @@ namespace DZQZ.SignBase
                 int fgNum = SaveValue.fgNum;
                 PdfAcroForm form = PdfAcroForm.GetAcroForm(pdfDoc, true);
                 int totalPage = pdfDoc.GetNumberOfPages();
-                int leftSign = totalPage % fgNum;
-                int allSingNum = totalPage / fgNum;
+                int leftSign = (totalPage - overlapNum) % (fgNum - overlapNum);
+                int allSingNum = (totalPage - overlapNum) / (fgNum - overlapNum);
                 int i = 1;
                 int j = 1;
                 if (Pagingtyppe != 0)
@@ -748,6 +758,8 @@ namespace DZQZ.SignBase
                     if(i > totalPage)
                     {
                         DZQZPdfUtil.log.Warn("起始页大于总页数，盖章失败");
+                        pdfDoc.Close();
+                        pdfReader.Close();
                         return false;
                     }
                 }
@@ -791,7 +803,10 @@ namespace DZQZ.SignBase
                         PdfSignatureFormField signature = PdfFormField.CreateSignature(pdfDoc, rect);
                         signature.SetFieldName("qfSignature" + i.ToString()+ date);
                         DZQZPdfUtil.log.Info("签名域名称为： qfSignature" + i.ToString() + date);
-                        form.AddField(signature, pdfDoc.GetPage(i));
+                        if (len == 1 || k >= overlapNum)
+                        {
+                            form.AddField(signature, pdfDoc.GetPage(i));
+                        }
                         if (Pagingtyppe == 0)
                         {
                             i++;
@@ -803,9 +818,9 @@ namespace DZQZ.SignBase
 
                     }
                 }
-                if(leftSign != 0 && i <= totalPage)
+                if((leftSign != 0 || allSingNum == 0) && i <= totalPage)
                 {
-                    if(i != 0)
+                    if(Pagingtyppe != 0)
                     {
                         leftSign = (leftSign % 2 + leftSign / 2);
                     }
@@ -834,7 +849,10 @@ namespace DZQZ.SignBase
                         PdfSignatureFormField signature = PdfFormField.CreateSignature(pdfDoc, rect);
                         signature.SetFieldName("qfSignature" + i.ToString()+ date);
                         DZQZPdfUtil.log.Info("签名域名称为： qfSignature" + i.ToString() + date);
-                        form.AddField(signature, pdfDoc.GetPage(i));
+                        if (k >= overlapNum)
+                        {
+                            form.AddField(signature, pdfDoc.GetPage(i));
+                        }
                         if (Pagingtyppe == 0)
                         {
                             i++;
@@ -1117,7 +1135,7 @@ namespace DZQZ.SignBase
                 }
                 else if (pdfFileFlag == 2)
                 {
-                    pdfReader = new PdfReader(Encoding.ASCII.GetString(pdfFile));
+                    pdfReader = new PdfReader(Encoding.Default.GetString(pdfFile));
                 }
                 string tmpOutPath = System.Environment.GetEnvironmentVariable("TMP") + "\\DZQZ";
                 if (!Directory.Exists(tmpOutPath))
@@ -1133,8 +1151,12 @@ namespace DZQZ.SignBase
                 int allSingNum = totalPage / fgNum;
                 int i = 1;
                 List<byte[]> imgList = TransImageOpacity.CutImage(imgFileData, fgNum);
-                for (int j = 1; j <= allSingNum; j++)
+                for (int j = 1; j <= allSingNum + (leftSign != 0 ? 1 : 0); j++)
                 {
+                    if (j > allSingNum)
+                    {
+                        imgList = TransImageOpacity.CutImage(imgFileData, leftSign);
+                    }
                     for (int k = 0; k < imgList.Count; k++)
                     {
                         ImageData imageData = ImageDataFactory.Create(imgList[k]);
@@ -1236,6 +1258,10 @@ namespace DZQZ.SignBase
                     byte[] originData = getOriginData(pdfReader, signatureUtil, signedName);
                     byte[] signData = getSignData(signatureUtil, signedName);
                     resMsg = signUtil.VerifySignData(originData, signData);
+                    if (JsonConvert.DeserializeObject<signUtil.VerifySealResult>(resMsg).errCode != 0)
+                    {
+                        break;
+                    }
                 }
 
                 return resMsg;
@@ -1452,7 +1478,9 @@ namespace DZQZ.SignBase
                         code = 60;
                         string msg = "acroForm.GetField(signedName).GetWidgets().First().GetPage()失败pdfPage=null";
                         DZQZPdfUtil.log.Error(msg);
-                        break;
+                        pdfDoc.Close();
+                        pdfReader.Close();
+                        return resMsg;
                     }
                     int pageNum = pdfDoc.GetPageNumber(pdfPage);
                     string res = GetSignNameInfo(signedName, pdfReader, signatureUtil);
@@ -1589,7 +1617,7 @@ namespace DZQZ.SignBase
                 PdfDocument pdfDoc = new PdfDocument(pdfReader, new PdfWriter(outFilePath), new StampingProperties().UseAppendMode());
                 PdfAcroForm acroForm = PdfAcroForm.GetAcroForm(pdfDoc, false);
                 Tuple<int, string> result;
-                if (acroForm.RemoveField(signatureName) == true)
+                if (acroForm != null && acroForm.RemoveField(signatureName) == true)
                 {
                     DZQZPdfUtil.log.Info("删除签名域成功");
                     result = Tuple.Create<int, string>(0, "删除签名域成功");
@@ -1635,7 +1663,7 @@ namespace DZQZ.SignBase
                 Tuple<int, string> result = Tuple.Create<int, string>(1, "未发现签名");
                 for (int i = 0; i < signatureName.Count; i++)
                 {
-                    if (acroForm.RemoveField(signatureName[i]) == true)
+                    if (acroForm != null && acroForm.RemoveField(signatureName[i]) == true)
                     {
                         DZQZPdfUtil.log.Info("删除签名域成功");
                         result = Tuple.Create<int, string>(0, "删除签名域成功");
@@ -1861,6 +1889,10 @@ namespace DZQZ.SignBase
                         if (jRet1 != 0)
                         {
                             DZQZPdfUtil.log.Error("添加证书链失败 [ " + jRet1.ToString() + " ]" + resMsg);
+                            if (i < certNum)
+                            {
+                                continue;
+                            }
                             return new Tuple<bool, string>(false, "验证签名失败");
                         }
                         DZQZPdfUtil.log.Info("验证签章成功");
@@ -1895,13 +1927,13 @@ namespace DZQZ.SignBase
             MemoryStream pdfOutStream = new MemoryStream();
             try
             {
-                RegexBasedLocationExtractionStrategy regStrategy = new RegexBasedLocationExtractionStrategy(keyWord);
                 PdfDocument pdfDocQ = new PdfDocument(new PdfReader(new System.IO.MemoryStream(signFile)));
                 PdfDocumentContentParser parser = new PdfDocumentContentParser(pdfDocQ);
                 //遍历PDF文件页面
                 int page_count = pdfDocQ.GetNumberOfPages();
                 for (int i = 1; i <= page_count; i++)
                 {
+                    RegexBasedLocationExtractionStrategy regStrategy = new RegexBasedLocationExtractionStrategy(System.Text.RegularExpressions.Regex.Escape(keyWord));
                     parser.ProcessContent(i, regStrategy);
                     foreach (IPdfTextLocation loc in regStrategy.GetResultantLocations())
                     {

@@ -435,7 +435,7 @@ namespace DZQZ.SignBase
                 {
                     iErrMsgMaxLen = 256;
                     CryptoUtils.Crypt_GetErrorMsg(ret, szErrMsg1, iErrMsgMaxLen);
-                    DZQZPdfUtil.log.Error("[" + caRootCertPath + "]读取文件失败:" + errmsg);
+                    DZQZPdfUtil.log.Error("[" + caRootCertPath + "]读取文件失败:" + szErrMsg1.ToString());
                     CaRootCert = new byte[0];
                     CaRootCertLen = 0;
                 }
@@ -779,9 +779,11 @@ namespace DZQZ.SignBase
                 DZQZPdfUtil.log.Error("印章已失效,且为非法签章！[ " + ret + " ]" + "签章时印章已经失效！");
                 return JsonConvert.SerializeObject(vsr);
             }
+            int expiredCode = 0;
             if ((DateTime.Parse(nowTime) > eDate1) && (DateTime.Parse(dateNow) <= eDate1))
             {
                 ret = 0x1001;
+                expiredCode = ret;
                 vsr.errCode = ret;
                 vsr.errMssage = "印章已失效,但是签章时未失效！[ " + ret + " ]" ;
                 vsr.resultStr = "签章日期错误或印章已经失效！";
@@ -905,7 +907,7 @@ namespace DZQZ.SignBase
                     
                 }
                 DZQZPdfUtil.log.Info("验证签章成功");
-                vsr.errCode = 0;
+                vsr.errCode = expiredCode;
                 break;
             }
 
@@ -952,7 +954,7 @@ namespace DZQZ.SignBase
             vsr.sealUserCert = Convert.ToBase64String(userCert.Take(userCertLen).ToArray());
             vsr.sealQzCert = Convert.ToBase64String(signp7Data.Take(signp7DataLen).ToArray());
             vsr.sealMakeCert = Convert.ToBase64String(nTempBuff.Take(nTempBuffMaxLen).ToArray());
-            if (is_same == 1)
+            if (is_same == 1 && expiredCode == 0)
             {
                 vsr.errMssage = "验证通过！";
                 vsr.resultStr = "自应用本签章以来，文档未被修改！";
@@ -1048,7 +1050,18 @@ namespace DZQZ.SignBase
             SaveValue.qzList = qzList;
             ///获取签章图片
             log.Info("开始获取签章图片...");
-            byte[] bExSeal = Convert.FromBase64String(exSeal);
+            byte[] bExSeal;
+            try
+            {
+                bExSeal = Convert.FromBase64String(exSeal);
+            }
+            catch (Exception e)
+            {
+                ret = -1;
+                errInfo = "解析印章失败:" + e.Message;
+                log.Error(errInfo);
+                return null;
+            }
             SaveValue.exSealData = bExSeal;
             byte[] imgStream = null;
             imgStream = getSealImg(bExSeal, bExSeal.Length);
@@ -1128,6 +1141,7 @@ namespace DZQZ.SignBase
                 errcode = iRetCode;
                 errmsg = "获取usbkey中电子印章错误！ [ " + iRetCode + " ] " + szErrMsg.ToString();
                 DZQZPdfUtil.log.Error(errmsg);
+                CryptoUtils.Crypt_CloseDevice(hDev);
                 return null;
             }
             SaveValue.sealData = sealData;

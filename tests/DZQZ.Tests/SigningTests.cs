@@ -19,14 +19,14 @@ namespace DZQZ.Tests
             return path;
         }
 
-        /// <summary>Stamps a PDF file with a seal through SignatureStamp on an opened key.</summary>
-        string Stamp(string seal = "good.seal", string pdf = null)
+        /// <summary>Stamps a PDF file with a seal (Base64) through SignatureStamp on an opened key.</summary>
+        string Stamp(string seal = null, string pdf = null)
         {
             string outPath = TestFiles.TempPath("signed.pdf");
             IntPtr h = Key.Open();
             try
             {
-                Assert.Equal(0, util.SignatureStamp(h.ToInt64(), Key.Seal(seal), pdf ?? PdfFile("contract text"), outPath, 100, 100));
+                Assert.Equal(0, util.SignatureStamp(h.ToInt64(), seal ?? Key.Seal(), pdf ?? PdfFile("contract text"), outPath, 100, 100));
             }
             finally { DZQZ.CryptBase.CryptoUtils.Crypt_CloseDevice(h); }
             return outPath;
@@ -66,8 +66,17 @@ namespace DZQZ.Tests
             Assert.Equal(0, util.VerifyStamp(changed));
             Assert.Contains("被篡改", (string)Results(util.GetErrMsg()).Single()["resultStr"]);
 
-            Assert.Equal(0, util.VerifyStamp(Stamp("expired.seal")));
+            Assert.Equal(0, util.VerifyStamp(Stamp(Key.Seal("expired.seal"))));
             Assert.Equal(0x1006, (int)Results(util.GetErrMsg()).Single()["errCode"]);
+
+            // valid when signed, expired when checked
+            DateTime end = DateTime.Now.AddSeconds(3);
+            string expiresSoon = Stamp(Key.SealValidUntil(end));
+            while (DateTime.Now < end.AddSeconds(1)) System.Threading.Thread.Sleep(200);
+            Assert.Equal(0, util.VerifyStamp(expiresSoon));
+            JObject late = Results(util.GetErrMsg()).Single();
+            Assert.Equal(0x1001, (int)late["errCode"]);
+            Assert.Equal("签章日期错误或印章已经失效！", (string)late["resultStr"]);
 
             string unsigned = PdfFile("nothing signed");
             Assert.Equal(650, util.VerifyStamp(unsigned));
@@ -132,6 +141,11 @@ namespace DZQZ.Tests
                 Assert.Equal(0, util.VerifyStampEx(util.GetOutFile()));
                 AssertAllUnchanged(util.GetErrMsg(), 2);
 
+                string failsInTheMiddle = "[{\"yz\":\"" + seal + "\",\"pageNum\":\"1\",\"x\":\"100\",\"y\":\"100\"},"
+                                        + "{\"yz\":\"" + seal + "\",\"pageNum\":\"1\",\"x\":\"5000\",\"y\":\"100\"},"
+                                        + "{\"yz\":\"" + seal + "\",\"pageNum\":\"2\",\"x\":\"100\",\"y\":\"100\"}]";
+                Assert.Equal(-1, util.SignatureStampEx1(TestFiles.PdfBase64("one", "two"), h.ToInt64(), failsInTheMiddle));
+
                 Assert.Equal(60, util.SignatureStampEx1("abcde", h.ToInt64(), qzList));
                 Assert.Equal(60, util.SignatureStampEx1(TestFiles.PdfBase64("one"), h.ToInt64(), "[]"));
             }
@@ -166,17 +180,31 @@ namespace DZQZ.Tests
             finally { DZQZ.CryptBase.CryptoUtils.Crypt_CloseDevice(h); }
         }
 
-        /// <summary>Runs a cross-page seal on a 3-page PDF and gives the pages signed, each signature checked.</summary>
-        List<int> PagingSeal(Func<long, string, string, int> seal)
+        /// <summary>Runs a cross-page seal on a PDF of that many pages and gives the pages signed, each signature checked.</summary>
+        List<int> PagingSeal(Func<long, string, string, int> seal, int pages = 3) => PagingSeal(seal, pages, out _);
+
+        List<int> PagingSeal(Func<long, string, string, int> seal, int pages, out string outPath)
         {
-            string outPath = TestFiles.TempPath("paging.pdf");
+            outPath = TestFiles.TempPath("paging.pdf");
             IntPtr h = Key.Open();
-            try { Assert.Equal(0, seal(h.ToInt64(), TestFiles.PdfBase64("one", "two", "three"), outPath)); }
+            try { Assert.Equal(0, seal(h.ToInt64(), TestFiles.PdfBase64(Enumerable.Range(1, pages).Select(p => "page " + p).ToArray()), outPath)); }
             finally { DZQZ.CryptBase.CryptoUtils.Crypt_CloseDevice(h); }
             Assert.Equal(0, util.GetPdfInfo(outPath, "paging.pdf", 1));
             var infos = JObject.Parse(util.GetErrMsg())["signatureInfo"];
             Assert.All(infos, s => Assert.Equal(0, (int)s["signInfo"]["errCode"]));
             return infos.Select(s => (int)s["page"]).OrderBy(p => p).ToList();
+        }
+
+        /// <summary>The sizes of the pictures drawn on a page.</summary>
+        static List<System.Drawing.Size> PageImages(string pdf, int page)
+        {
+            var reader = new iTextSharp.text.pdf.PdfReader(pdf);
+            var xobjects = reader.GetPageN(page).GetAsDict(iTextSharp.text.pdf.PdfName.Resources).GetAsDict(iTextSharp.text.pdf.PdfName.Xobject);
+            var sizes = xobjects.Keys.Select(k => (iTextSharp.text.pdf.PdfDictionary)iTextSharp.text.pdf.PdfReader.GetPdfObject(xobjects.Get(k)))
+                .Where(x => iTextSharp.text.pdf.PdfName.Image.Equals(x.GetAsName(iTextSharp.text.pdf.PdfName.Subtype)))
+                .Select(x => new System.Drawing.Size(x.GetAsNumber(iTextSharp.text.pdf.PdfName.Width).IntValue, x.GetAsNumber(iTextSharp.text.pdf.PdfName.Height).IntValue)).ToList();
+            reader.Close();
+            return sizes;
         }
 
         [Fact]
@@ -188,6 +216,18 @@ namespace DZQZ.Tests
             Assert.Equal(new[] { 1, 2, 3 }, PagingSeal((h, pdf, o) => util.SignaturePagingSealEx2(0, h, pdf, 1, seal, o, 400, 300, 3, 0)));
             Assert.Equal(new[] { 1, 3 }, PagingSeal((h, pdf, o) => util.SignaturePagingSealEx2(1, h, pdf, 1, seal, o, 400, 300, 2, 0)));
             Assert.Equal(new[] { 2 }, PagingSeal((h, pdf, o) => util.SignaturePagingSealEx2(2, h, pdf, 1, seal, o, 400, 300, 1, 0)));
+
+            // overlapping slices reach the last page
+            Assert.Equal(Enumerable.Range(1, 6), PagingSeal((h, pdf, o) => util.SignaturePagingSealEx(h, pdf, 1, seal, o, 400, 300, 3, 1), 6));
+            Assert.Equal(Enumerable.Range(1, 6), PagingSeal((h, pdf, o) => util.SignaturePagingSealEx2(0, h, pdf, 1, seal, o, 400, 300, 3, 1), 6));
+            // every page's slice: the spare pages are not halved as in the odd and even modes
+            Assert.Equal(Enumerable.Range(1, 5), PagingSeal((h, pdf, o) => util.SignaturePagingSealEx2(0, h, pdf, 1, seal, o, 400, 300, 3, 0), 5));
+
+            // a 120-pixel picture in 7 slices: the last slice takes the spare column, and every slice keeps the height
+            Assert.Equal(Enumerable.Range(1, 7), PagingSeal((h, pdf, o) => util.SignaturePagingSeal(h, pdf, 1, seal, o, 400, 300, 7), 7, out string sliced));
+            var slices = Enumerable.Range(1, 7).Select(p => PageImages(sliced, p).Distinct().Single()).ToList();
+            Assert.Equal(120, slices.Sum(z => z.Width));
+            Assert.All(slices, z => Assert.Equal(120, z.Height));
         }
 
         [Fact]
