@@ -600,7 +600,7 @@ namespace DZQZ
                 byte[] nextimgData = null;
 
                 //解析
-                qzListObject = JsonNewtsoftUtil.FromJSON<List<signUtil.QzListClass>>(qzList);
+                qzListObject = JsonNewtonsoftUtil.FromJSON<List<signUtil.QzListClass>>(qzList);
                 // An empty JSON array is rejected the same way as unparsable input, with code 60.
                 if (qzListObject == null || qzListObject.Count == 0) {
                     log.Error("外送待签章数据有误");

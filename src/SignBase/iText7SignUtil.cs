@@ -1489,7 +1489,7 @@ namespace DZQZ.SignBase
                     signatureInfo.Page = pageNum;
                     signatureInfo.SignedName = signedName;
                     signatureInfo.Position = position;
-                    signatureInfo.SignInfo = JsonNewtsoftUtil.FromJSON<signUtil.SignInfo>(res);
+                    signatureInfo.SignInfo = JsonNewtonsoftUtil.FromJSON<signUtil.SignInfo>(res);
                     position.X1 = x1;
                     position.Y1 = y1;
                     position.X2 = x2;

@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 
 namespace DZQZ.SignBase
 {
-    public static class JsonNewtsoftUtil
+    public static class JsonNewtonsoftUtil
     {
         public static string ToJSON(this object o)
         {
