@@ -13,7 +13,6 @@ namespace DZQZ.SignBase
         public static Configuration ConfigurationInstance = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = configPath }, ConfigurationUserLevel.None);
         public static string GetConfig(string key)
         {
-            string appKey = string.Empty;
             return ConfigurationInstance.AppSettings.Settings[key].Value;
         }
 

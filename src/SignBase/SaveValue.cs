@@ -26,8 +26,8 @@ namespace DZQZ.SignBase
         public static int pageNum = 1;
         public static float x = 0;
         public static float y = 0;
-        public static float width = (float)85.038;
-        public static float height = (float)56.692;
+        public static float width = 85.038f;
+        public static float height = 56.692f;
 
         //文件路径
         public static string certFilePath = "";

@@ -109,9 +109,9 @@ namespace DZQZ.SignBase
             int width = imageset.Width / column;  //图片切割宽度。
             int height = imageset.Height / row;   //图片切割高度。
             string filename_param = null;   //切割后文件的名字前面部分
-            for (decimal h = 0; h < (decimal)row; h++)
+            for (decimal h = 0; h < row; h++)
             {
-                for (decimal w = 0; w < (decimal)column; w++)
+                for (decimal w = 0; w < column; w++)
                 {
                     Image img = null;
                     filename_param = h + "," + w + ".png";

@@ -72,12 +72,12 @@ namespace DZQZ.SignBase
                 }
                 else
                 {
-                    imgHeight = (float)113.384;//直径40
-                    imgWidth = (float)113.38;
+                    imgHeight = 113.384f;//直径40
+                    imgWidth = 113.38f;
                 }
                 imageData.SetColorTransform(0xFF0000);
                 Rectangle rect = new Rectangle(x, y, imgWidth, imgHeight);
-                appearance.SetPageRect(rect).SetPageNumber(SaveValue.pageNum).SetSignatureGraphic(imageData).SetRenderingMode((PdfSignatureAppearance.RenderingMode)RenderingMode.GRAPHIC);
+                appearance.SetPageRect(rect).SetPageNumber(SaveValue.pageNum).SetSignatureGraphic(imageData).SetRenderingMode(RenderingMode.GRAPHIC);
                 pdfSigner.SetCertificationLevel(PdfSigner.CERTIFIED_NO_CHANGES_ALLOWED);
                 pdfSigner.SignExternalContainer(external, estimatedSize);
                 GC.Collect();
@@ -166,8 +166,8 @@ namespace DZQZ.SignBase
                 }
                 else
                 {
-                    imgHeight = (float)113.384;//直径40
-                    imgWidth = (float)113.38;
+                    imgHeight = 113.384f;//直径40
+                    imgWidth = 113.38f;
                 }
                 List<string> fnameList = new List<string>();
                 PdfAcroForm form = PdfAcroForm.GetAcroForm(pdfDoc, true);
@@ -207,7 +207,7 @@ namespace DZQZ.SignBase
                 appearance = pdfSigner.GetSignatureAppearance();
                 appearance.SetLocation("税务局").SetReason("监制章").SetContact("国家税务总局");
                 pdfSigner.SetFieldNameList(fnameList);
-                appearance.SetSignatureGraphic(imageData).SetRenderingMode((PdfSignatureAppearance.RenderingMode)RenderingMode.GRAPHIC);
+                appearance.SetSignatureGraphic(imageData).SetRenderingMode(RenderingMode.GRAPHIC);
                 pdfSigner.SetCertificationLevel(PdfSigner.CERTIFIED_NO_CHANGES_ALLOWED);
                 pdfSigner.SignExternalContainerEx(external, estimatedSize);
                 GC.Collect();
@@ -298,8 +298,8 @@ namespace DZQZ.SignBase
                 }
                 else
                 {
-                    imgHeight = (float)113.384;//直径40
-                    imgWidth = (float)113.38;
+                    imgHeight = 113.384f;//直径40
+                    imgWidth = 113.38f;
                 }
                 List<string> fnameList = new List<string>();
                 PdfAcroForm form = PdfAcroForm.GetAcroForm(pdfDoc, true);
@@ -332,7 +332,7 @@ namespace DZQZ.SignBase
                 appearance = pdfSigner.GetSignatureAppearance();
                 appearance.SetLocation("税务局").SetReason("监制章").SetContact("国家税务总局");
                 pdfSigner.SetFieldNameList(fnameList);
-                appearance.SetSignatureGraphic(imageData).SetRenderingMode((PdfSignatureAppearance.RenderingMode)RenderingMode.GRAPHIC);
+                appearance.SetSignatureGraphic(imageData).SetRenderingMode(RenderingMode.GRAPHIC);
                 pdfSigner.SetCertificationLevel(PdfSigner.CERTIFIED_NO_CHANGES_ALLOWED);
                 pdfSigner.SignExternalContainerEx(external, estimatedSize);
                 GC.Collect();
@@ -440,13 +440,13 @@ namespace DZQZ.SignBase
                 }
                 else
                 {
-                    imgHeight = (float)113.384;//直径40
-                    imgWidth = (float)113.38;
+                    imgHeight = 113.384f;//直径40
+                    imgWidth = 113.38f;
                 }
                 
                 imgData.SetColorTransform(0xFF0000);
                 Rectangle rect = new Rectangle(x, y, imgWidth, imgHeight);
-                fa.SetPageRect(rect).SetPageNumber(SaveValue.pageNum).SetSignatureGraphic(imgData).SetRenderingMode((PdfSignatureAppearance.RenderingMode)RenderingMode.GRAPHIC);
+                fa.SetPageRect(rect).SetPageNumber(SaveValue.pageNum).SetSignatureGraphic(imgData).SetRenderingMode(RenderingMode.GRAPHIC);
                 DZQZPdfUtil.log.Debug("签章预留空间estimatedSize:" + estimatedSize.ToString());
                 signer2.SignExternalContainer(external, estimatedSize);
                 res = true;
@@ -576,8 +576,8 @@ namespace DZQZ.SignBase
                         }
                         else
                         {
-                            imgHeight = (float)113.384;//直径40
-                            imgWidth = (float)113.38;
+                            imgHeight = 113.384f;//直径40
+                            imgWidth = 113.38f;
                         }
                         float x = SaveValue.x;
                         float y = SaveValue.y;
@@ -610,8 +610,8 @@ namespace DZQZ.SignBase
                         }
                         else
                         {
-                            imgHeight = (float)113.384;//直径40
-                            imgWidth = (float)113.38;
+                            imgHeight = 113.384f;//直径40
+                            imgWidth = 113.38f;
                         }
                         float x = SaveValue.x;
                         float y = SaveValue.y;
@@ -645,7 +645,7 @@ namespace DZQZ.SignBase
                 appearance.SetLocation("税务局").SetReason("监制章").SetContact("国家税务总局");
 
                 pdfSigner.SetFieldNameList(fnameList);
-                appearance.SetRenderingMode((PdfSignatureAppearance.RenderingMode)RenderingMode.DESCRIPTION);
+                appearance.SetRenderingMode(RenderingMode.DESCRIPTION);
                 pdfSigner.SetCertificationLevel(PdfSigner.CERTIFIED_NO_CHANGES_ALLOWED);
                 pdfSigner.SignExternalContainerEx(external, estimatedSize);
                 GC.Collect();
@@ -791,8 +791,8 @@ namespace DZQZ.SignBase
                         }
                         else
                         {
-                            imgHeight = (float)113.384;//直径40
-                            imgWidth = (float)113.38;
+                            imgHeight = 113.384f;//直径40
+                            imgWidth = 113.38f;
                         }
                         float x = SaveValue.x;
                         float y = SaveValue.y;
@@ -838,8 +838,8 @@ namespace DZQZ.SignBase
                         }
                         else
                         {
-                            imgHeight = (float)113.384;//直径40
-                            imgWidth = (float)113.38;
+                            imgHeight = 113.384f;//直径40
+                            imgWidth = 113.38f;
                         }
                         float x = SaveValue.x;
                         float y = SaveValue.y;
@@ -890,7 +890,7 @@ namespace DZQZ.SignBase
                 appearance.SetLocation("税务局").SetReason("监制章").SetContact("国家税务总局");
 
                 pdfSigner.SetFieldNameList(fnameList);
-                appearance.SetRenderingMode((PdfSignatureAppearance.RenderingMode)RenderingMode.DESCRIPTION);
+                appearance.SetRenderingMode(RenderingMode.DESCRIPTION);
                 //根据PDF里public final static int CERTIFIED_NO_CHANGES_ALLOWED       = 1;                                        
                 pdfSigner.SetCertificationLevel(PdfSigner.CERTIFIED_NO_CHANGES_ALLOWED);
                 pdfSigner.SignExternalContainerEx(external, estimatedSize);
@@ -998,8 +998,8 @@ namespace DZQZ.SignBase
                         }
                         else
                         {
-                            imgHeight = (float)113.384;//直径40
-                            imgWidth = (float)113.38;
+                            imgHeight = 113.384f;//直径40
+                            imgWidth = 113.38f;
                         }
                         float x = SaveValue.x;
                         float y = SaveValue.y;
@@ -1028,8 +1028,8 @@ namespace DZQZ.SignBase
                         }
                         else
                         {
-                            imgHeight = (float)113.384;//直径40
-                            imgWidth = (float)113.38;
+                            imgHeight = 113.384f;//直径40
+                            imgWidth = 113.38f;
                         }
                         float x = SaveValue.x;
                         float y = SaveValue.y;
@@ -1060,7 +1060,7 @@ namespace DZQZ.SignBase
                 appearance.SetLocation("税务局").SetReason("监制章").SetContact("国家税务总局");
 
                 pdfSigner.SetFieldNameList(fnameList);
-                appearance.SetRenderingMode((PdfSignatureAppearance.RenderingMode)RenderingMode.DESCRIPTION);
+                appearance.SetRenderingMode(RenderingMode.DESCRIPTION);
                 pdfSigner.SetCertificationLevel(PdfSigner.CERTIFIED_NO_CHANGES_ALLOWED);
                 pdfSigner.SignExternalContainerEx(external, estimatedSize);
                 GC.Collect();
@@ -1191,7 +1191,7 @@ namespace DZQZ.SignBase
                 appearance.SetLocation("税务局").SetReason("监制章").SetContact("国家税务总局");
 
                 pdfSigner.SetFieldNameList(fnameList);
-                appearance.SetRenderingMode((PdfSignatureAppearance.RenderingMode)RenderingMode.DESCRIPTION);
+                appearance.SetRenderingMode(RenderingMode.DESCRIPTION);
                 pdfSigner.SetCertificationLevel(PdfSigner.CERTIFIED_NO_CHANGES_ALLOWED);
                 pdfSigner.SignExternalContainerEx(external, estimatedSize);
                 GC.Collect();
@@ -1242,7 +1242,7 @@ namespace DZQZ.SignBase
             ImageData imageData = ImageDataFactory.Create(imgBytes);
             PdfSignatureAppearance appearance = pdfSigner.GetSignatureAppearance();
             Rectangle rect = new Rectangle(leftBottomX, leftBottomY, imgWidth, imgHeight);
-            appearance.SetPageRect(rect).SetPageNumber(pageNum).SetSignatureGraphic(imageData).SetRenderingMode((PdfSignatureAppearance.RenderingMode)RenderingMode.GRAPHIC);
+            appearance.SetPageRect(rect).SetPageNumber(pageNum).SetSignatureGraphic(imageData).SetRenderingMode(RenderingMode.GRAPHIC);
         }
         public string verifyPdf(byte[] pdf)
         {
