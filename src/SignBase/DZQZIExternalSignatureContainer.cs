@@ -105,7 +105,7 @@ namespace DZQZ.SignBase
                         shaDigest.BlockUpdate(buff, 0, buff.Length);
                         shaDigest.DoFinal(hashSrc, 0);
                         hashSrcLen = 20;
-                        rt = CryptoUtils.Crypt_SignData(hProv, hashSrc, hashSrcLen, 6, userPin, 19, rssignVal, ref signValLen);
+                        rt = CryptoUtils.Crypt_SignData(hProv, hashSrc, hashSrcLen, CryptoUtils.CRYPT_ALGID_SHA1_RSA_PKCS, userPin, 19, rssignVal, ref signValLen);
                         if (rt != 0)
                         {
                             CloseDev();
@@ -274,7 +274,7 @@ namespace DZQZ.SignBase
 					
 					
 					signValLen = 100;
-					 rt = CryptoUtils.Crypt_Sign(hProv, qzdata_new, qzdata_newLen, 23, 2, rssignVal, ref signValLen);
+					 rt = CryptoUtils.Crypt_Sign(hProv, qzdata_new, qzdata_newLen, CryptoUtils.CRYPT_ALGID_SM2_SM3, CryptoUtils.AT_SIGNATURE, rssignVal, ref signValLen);
                     if (rt != 0)
                     {
                         CloseDev();

@@ -1720,21 +1720,21 @@ namespace DZQZ.SignBase
 
             int parseVersion = 3355428;
             int parseFlag = 0;
-            byte[] parseBuf1 = new byte[4096];
-            int parseBuf1Len = 4096;
+            byte[] parseBuf1 = new byte[MAX_BUF];
+            int parseBuf1Len = MAX_BUF;
             byte[] parseBuf2 = new byte[8192];
             int parseBuf2Len = 8192;
             int parseCount = 4;
-            byte[] esealData = new byte[40960];
-            int esealDataLen = 40960;
+            byte[] esealData = new byte[SaveValue.SEAL_LEN];
+            int esealDataLen = SaveValue.SEAL_LEN;
             byte[] jqzfb = new byte[32];
             int jqzfbLen = 32;
             byte[] parseBuf3 = new byte[64];
             int parseBuf3Len = 64;
             byte[] parseBuf4 = new byte[512];
             int parseBuf4Len = 512;
-            byte[] parseBuf5 = new byte[4096];
-            int parseBuf5Len = 4096;
+            byte[] parseBuf5 = new byte[MAX_BUF];
+            int parseBuf5Len = MAX_BUF;
 
             DZQZPdfUtil.log.Info("开始解析电子签章...");
             int jRet1 = DZQZCltUtil.QzParse(signData, signData.Length, ref parseVersion, ref parseFlag, parseBuf1, ref parseBuf1Len, parseBuf2, ref parseBuf2Len, ref parseCount, esealData, ref esealDataLen, jqzfb, ref jqzfbLen, parseBuf3, ref parseBuf3Len, parseBuf4, ref parseBuf4Len, parseBuf5, ref parseBuf5Len);
@@ -1746,8 +1746,8 @@ namespace DZQZ.SignBase
 
             int yzVal1 = 0;
             int yzVal2 = 0;
-            byte[] yzBuf1 = new byte[4096];
-            int yzBuf1Len = 4096;
+            byte[] yzBuf1 = new byte[MAX_BUF];
+            int yzBuf1Len = MAX_BUF;
             byte[] yzBuf2 = new byte[32];
             int yzBuf2Len = 32;
             int yzVal3 = 0;
@@ -1823,8 +1823,8 @@ namespace DZQZ.SignBase
                 // 根据具体证书，预申请 结构体缓冲区、编码证书缓冲区空间
                 // 如果 申请空间不足或无法准确申请，返回的jSealStruLen，为实际需要的长度
                 // 可分别判断缓冲区是否足够，如不够，则申请足够空间，然后重新执行接口
-                byte[] jSignCert = new byte[4096];
-                int jSignCertLen = 4096;
+                byte[] jSignCert = new byte[MAX_BUF];
+                int jSignCertLen = MAX_BUF;
                 byte[] jEncodeCert = new byte[32];
                 int jEncodeCertLen = 32;
                 byte[] jSignData = new byte[20480];
@@ -1844,7 +1844,7 @@ namespace DZQZ.SignBase
                 DZQZPdfUtil.log.Info("certNum:" + certNum.ToString());
                 string caRootCertPath = AppDomain.CurrentDomain.BaseDirectory + @"DZQZCert\";
                 DZQZPdfUtil.log.Info("开始SM2离线验签...");
-                jRet1 = DZQZ.CryptBase.CryptoUtils.Crypt_SoftVerifySign(jSealStru, jSealStruLen, 23, 32, jSignData, jSignDataLen, jSignCert, jSignCertLen);
+                jRet1 = DZQZ.CryptBase.CryptoUtils.Crypt_SoftVerifySign(jSealStru, jSealStruLen, CryptoUtils.CRYPT_ALGID_SM2_SM3, 32, jSignData, jSignDataLen, jSignCert, jSignCertLen);
                 if (jRet1 != 0)
                 {
                     DZQZPdfUtil.log.Error("验证签章结构体签名错误！ [ " + jRet1.ToString() + " ]" + resMsg);

@@ -376,7 +376,7 @@ namespace DZQZ.SignBase
                 }
 
                 //签名
-                iRetCode = CryptoUtils.Crypt_Sign(hDev, srcData, srcData.Length, 23, 2, outsignData, ref outsignDataLen);
+                iRetCode = CryptoUtils.Crypt_Sign(hDev, srcData, srcData.Length, CryptoUtils.CRYPT_ALGID_SM2_SM3, CryptoUtils.AT_SIGNATURE, outsignData, ref outsignDataLen);
                 if (iRetCode != 0)
                 {
                     iErrMsgMaxLen = 256;
@@ -831,7 +831,7 @@ namespace DZQZ.SignBase
             string exeRoot = AppDomain.CurrentDomain.BaseDirectory;
 
             DZQZPdfUtil.log.Info("开始SM2离线验签...");
-            ret = CryptoUtils.Crypt_SoftVerifySign(cert, certLen, 23, 32, signCert, signCertLen, signp7Data, signp7DataLen);
+            ret = CryptoUtils.Crypt_SoftVerifySign(cert, certLen, CryptoUtils.CRYPT_ALGID_SM2_SM3, 32, signCert, signCertLen, signp7Data, signp7DataLen);
             if (ret != 0)
             {
                 iErrMsgMaxLen = 256;
@@ -1133,7 +1133,7 @@ namespace DZQZ.SignBase
 
             DZQZPdfUtil.log.Info("开始获取电子印章结构体Crypt_EPS_ReadESealData...");
             //读取电子印章，读取的结果保存到sealData全局变量中
-            iRetCode = CryptoUtils.Crypt_EPS_ReadESealData(hDev, 0xA6, 0x401, sealData, ref sealDataLen);
+            iRetCode = CryptoUtils.Crypt_EPS_ReadESealData(hDev, CryptoUtils.EPST_SKEKY_IDX_EDK, CryptoUtils.SGD_SM4_ECB, sealData, ref sealDataLen);
             if (iRetCode != 0)
             {
                 iErrMsgMaxLen = 256;
