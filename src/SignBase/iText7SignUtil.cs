@@ -1720,72 +1720,72 @@ namespace DZQZ.SignBase
 
             int parseVersion = 3355428;
             int parseFlag = 0;
-            byte[] parseBuf1 = new byte[MAX_BUF];
-            int parseBuf1Len = MAX_BUF;
-            byte[] parseBuf2 = new byte[8192];
-            int parseBuf2Len = 8192;
-            int parseCount = 4;
+            byte[] selfCert = new byte[MAX_BUF];
+            int selfCertLen = MAX_BUF;
+            byte[] timeStamp = new byte[8192];
+            int timeStampLen = 8192;
+            int nVersion = 4;
             byte[] esealData = new byte[SaveValue.SEAL_LEN];
             int esealDataLen = SaveValue.SEAL_LEN;
             byte[] jqzfb = new byte[32];
             int jqzfbLen = 32;
-            byte[] parseBuf3 = new byte[64];
-            int parseBuf3Len = 64;
-            byte[] parseBuf4 = new byte[512];
-            int parseBuf4Len = 512;
-            byte[] parseBuf5 = new byte[MAX_BUF];
-            int parseBuf5Len = MAX_BUF;
+            byte[] dataHash = new byte[64];
+            int dataHashLen = 64;
+            byte[] propertyInfo = new byte[512];
+            int propertyInfoLen = 512;
+            byte[] extDatas = new byte[MAX_BUF];
+            int extDatasLen = MAX_BUF;
 
             DZQZPdfUtil.log.Info("开始解析电子签章...");
-            int jRet1 = DZQZCltUtil.QzParse(signData, signData.Length, ref parseVersion, ref parseFlag, parseBuf1, ref parseBuf1Len, parseBuf2, ref parseBuf2Len, ref parseCount, esealData, ref esealDataLen, jqzfb, ref jqzfbLen, parseBuf3, ref parseBuf3Len, parseBuf4, ref parseBuf4Len, parseBuf5, ref parseBuf5Len);
-            if (jRet1 != 0)
+            int jRet = DZQZCltUtil.QzParse(signData, signData.Length, ref parseVersion, ref parseFlag, selfCert, ref selfCertLen, timeStamp, ref timeStampLen, ref nVersion, esealData, ref esealDataLen, jqzfb, ref jqzfbLen, dataHash, ref dataHashLen, propertyInfo, ref propertyInfoLen, extDatas, ref extDatasLen);
+            if (jRet != 0)
             {
                 return new Tuple<bool, string>(false, "解析签章结构体错误");
             }
             DZQZPdfUtil.log.Info("结束解析电子签章...");
 
-            int yzVal1 = 0;
-            int yzVal2 = 0;
-            byte[] yzBuf1 = new byte[MAX_BUF];
-            int yzBuf1Len = MAX_BUF;
-            byte[] yzBuf2 = new byte[32];
-            int yzBuf2Len = 32;
-            int yzVal3 = 0;
-            byte[] yzBuf3 = new byte[512];
-            int yzBuf3Len = 512;
-            byte[] yzBuf4 = new byte[32];
-            int yzBuf4Len = 32;
-            int yzVal4 = 4096;
-            byte[] yzBuf5 = new byte[512];
-            int yzBuf5Len = 512;
-            int yzVal5 = 4096;
+            int cipherChoice = 0;
+            int formatChoice = 0;
+            byte[] rootCert = new byte[MAX_BUF];
+            int rootCertLen = MAX_BUF;
+            byte[] headIdbuf = new byte[32];
+            int headIdLen = 32;
+            int headVersion = 0;
+            byte[] headVidbuf = new byte[512];
+            int headVidLen = 512;
+            byte[] sealIDbuf = new byte[32];
+            int sealIDbufLen = 32;
+            int proType = 4096;
+            byte[] pro_namebuf = new byte[512];
+            int pro_nameLen = 512;
+            int pro_certListType = 4096;
             byte[] jatt = new byte[16384];
             int jattLen = 16384;
-            byte[] yzBuf6 = new byte[32];
-            int yzBuf6Len = 32;
-            byte[] yzBuf7 = new byte[32];
-            int yzBuf7Len = 32;
+            byte[] createDatebuf = new byte[32];
+            int createDateLen = 32;
+            byte[] validStartbuf = new byte[32];
+            int validStartLen = 32;
             byte[] jtyxq = new byte[32];
             int jtyxqLen = 32;
-            byte[] yzBuf8 = new byte[32];
-            int yzBuf8Len = 32;
+            byte[] picTypebuf = new byte[32];
+            int picTypeLen = 32;
             byte[] jimg = new byte[32768];
             int jimgLen = 32768;
-            int yzVal6 = 512;
-            int yzVal7 = 512;
-            byte[] yzBuf9 = new byte[512];
-            int yzBuf9Len = 512;
-            int yzVal8 = 32;
-            byte[] yzBuf10 = new byte[512];
-            int yzBuf10Len = 512;
-            int yzVal9 = 32;
-            byte[] yzBuf11 = new byte[512];
-            int yzBuf11Len = 512;
-            int yzVal10 = 32;
+            int picWidth = 512;
+            int picHeight = 512;
+            byte[] smuInfobuf = new byte[512];
+            int smuInfoLen = 512;
+            int smuInfoFF = 32;
+            byte[] minorityNamebuf = new byte[512];
+            int minorityNameLen = 512;
+            int minorityNameFF = 32;
+            byte[] englishNamebuf = new byte[512];
+            int englishNameLen = 512;
+            int englishNameFF = 32;
 
             DZQZPdfUtil.log.Info("开始验证电子签章结构体...");
-            jRet1 = DZQZCltUtil.yzParseEx(1, esealData, esealDataLen, ref yzVal1, ref yzVal2, yzBuf1, ref yzBuf1Len, yzBuf2, ref yzBuf2Len, ref yzVal3, yzBuf3, ref yzBuf3Len, yzBuf4, ref yzBuf4Len, ref yzVal4, yzBuf5, ref yzBuf5Len, ref yzVal5, jatt, ref jattLen, yzBuf6, ref yzBuf6Len, yzBuf7, ref yzBuf7Len, jtyxq, ref jtyxqLen, yzBuf8, ref yzBuf8Len, jimg, ref jimgLen, ref yzVal6, ref yzVal7, yzBuf9, ref yzBuf9Len, ref yzVal8, yzBuf10, ref yzBuf10Len, ref yzVal9, yzBuf11, ref yzBuf11Len, ref yzVal10);
-            if (jRet1 != 0)
+            jRet = DZQZCltUtil.yzParseEx(1, esealData, esealDataLen, ref cipherChoice, ref formatChoice, rootCert, ref rootCertLen, headIdbuf, ref headIdLen, ref headVersion, headVidbuf, ref headVidLen, sealIDbuf, ref sealIDbufLen, ref proType, pro_namebuf, ref pro_nameLen, ref pro_certListType, jatt, ref jattLen, createDatebuf, ref createDateLen, validStartbuf, ref validStartLen, jtyxq, ref jtyxqLen, picTypebuf, ref picTypeLen, jimg, ref jimgLen, ref picWidth, ref picHeight, smuInfobuf, ref smuInfoLen, ref smuInfoFF, minorityNamebuf, ref minorityNameLen, ref minorityNameFF, englishNamebuf, ref englishNameLen, ref englishNameFF);
+            if (jRet != 0)
             {
                 return new Tuple<bool, string>(false, "电子印章结构错误");
             }
@@ -1807,12 +1807,12 @@ namespace DZQZ.SignBase
                 }
                 if (DateTime.Parse(now) > tyxqDt && DateTime.Parse(qzfb) > tyxqDt)
                 {
-                    DZQZPdfUtil.log.Warn("印章已失效,且为非法签章！[ " + jRet1.ToString() + " ]");
+                    DZQZPdfUtil.log.Warn("印章已失效,且为非法签章！[ " + jRet.ToString() + " ]");
                     return new Tuple<bool, string>(false, "印章已失效,且为非法签章！");
                 }
                 if (DateTime.Parse(now) > tyxqDt && DateTime.Parse(qzfb) <= tyxqDt)
                 {
-                    DZQZPdfUtil.log.Warn("印章已失效,但是签章时未失效！[ " + jRet1.ToString() + " ]");
+                    DZQZPdfUtil.log.Warn("印章已失效,但是签章时未失效！[ " + jRet.ToString() + " ]");
                     return new Tuple<bool, string>(false, "印章已失效,但是签章时未失效");
                 }
 
@@ -1833,10 +1833,10 @@ namespace DZQZ.SignBase
                 int jCertChainLen = 32;
                 int jCertNum = 0;
                 DZQZPdfUtil.log.Info("开始拆分签章结构体...");
-                jRet1 = DZQZCltUtil.QzSplit(signData, signData.Length, jSealStru, ref jSealStruLen, jSignCert, ref jSignCertLen, jEncodeCert, ref jEncodeCertLen, jSignData, ref jSignDataLen, jCertChain, ref jCertChainLen, ref jCertNum);
-                if (jRet1 != 0)
+                jRet = DZQZCltUtil.QzSplit(signData, signData.Length, jSealStru, ref jSealStruLen, jSignCert, ref jSignCertLen, jEncodeCert, ref jEncodeCertLen, jSignData, ref jSignDataLen, jCertChain, ref jCertChainLen, ref jCertNum);
+                if (jRet != 0)
                 {
-                    DZQZPdfUtil.log.Error("签章结构体错误！[ " + jRet1.ToString() + " ]");
+                    DZQZPdfUtil.log.Error("签章结构体错误！[ " + jRet.ToString() + " ]");
                     return new Tuple<bool, string>(false, "签章结构体错误");
                 }
                 DZQZPdfUtil.log.Info("开始拆分签章结构体...");
@@ -1844,10 +1844,10 @@ namespace DZQZ.SignBase
                 DZQZPdfUtil.log.Info("certNum:" + certNum.ToString());
                 string caRootCertPath = AppDomain.CurrentDomain.BaseDirectory + @"DZQZCert\";
                 DZQZPdfUtil.log.Info("开始SM2离线验签...");
-                jRet1 = DZQZ.CryptBase.CryptoUtils.Crypt_SoftVerifySign(jSealStru, jSealStruLen, CryptoUtils.CRYPT_ALGID_SM2_SM3, 32, jSignData, jSignDataLen, jSignCert, jSignCertLen);
-                if (jRet1 != 0)
+                jRet = DZQZ.CryptBase.CryptoUtils.Crypt_SoftVerifySign(jSealStru, jSealStruLen, CryptoUtils.CRYPT_ALGID_SM2_SM3, 32, jSignData, jSignDataLen, jSignCert, jSignCertLen);
+                if (jRet != 0)
                 {
-                    DZQZPdfUtil.log.Error("验证签章结构体签名错误！ [ " + jRet1.ToString() + " ]" + resMsg);
+                    DZQZPdfUtil.log.Error("验证签章结构体签名错误！ [ " + jRet.ToString() + " ]" + resMsg);
                     return new Tuple<bool, string>(false, "验证签章结构体签名错误");
                 }
                 DZQZPdfUtil.log.Info("SM2离线验签成功...");
@@ -1858,37 +1858,37 @@ namespace DZQZ.SignBase
                     {
                         string caRootCertPathtmp = caRootCertPath + "caroot" + i.ToString() + ".cer";
                         DZQZPdfUtil.log.Info("caRootCertPath: " + caRootCertPathtmp);
-                        FileStream fs11 = new FileStream(caRootCertPathtmp, FileMode.Open, FileAccess.Read);
-                        byte[] caRootCertPathByte = new byte[fs11.Length];
-                        int caRootCertPathLen = Convert.ToInt32(fs11.Length);
-                        fs11.Read(caRootCertPathByte, 0, caRootCertPathLen);
-                        fs11.Close();
+                        FileStream caRootCertFs = new FileStream(caRootCertPathtmp, FileMode.Open, FileAccess.Read);
+                        byte[] caRootCertBytes = new byte[caRootCertFs.Length];
+                        int caRootCertBytesLen = Convert.ToInt32(caRootCertFs.Length);
+                        caRootCertFs.Read(caRootCertBytes, 0, caRootCertBytesLen);
+                        caRootCertFs.Close();
 
                         string rootCertPath = caRootCertPath + "root" + i.ToString() + ".cer";
                         DZQZPdfUtil.log.Info("rootCertPath: " + rootCertPath);
-                        FileStream fs12 = new FileStream(rootCertPath, FileMode.Open, FileAccess.Read);
-                        byte[] rootCertPathCtmp = new byte[fs12.Length];
-                        int rootCertPathCLen = Convert.ToInt32(fs12.Length);
-                        fs12.Read(rootCertPathCtmp, 0, rootCertPathCLen);
-                        fs12.Close();
+                        FileStream rootCertFs = new FileStream(rootCertPath, FileMode.Open, FileAccess.Read);
+                        byte[] rootCertBytes = new byte[rootCertFs.Length];
+                        int rootCertBytesLen = Convert.ToInt32(rootCertFs.Length);
+                        rootCertFs.Read(rootCertBytes, 0, rootCertBytesLen);
+                        rootCertFs.Close();
 
-                        jRet1 = DZQZ.CryptBase.CryptoUtils.Crypt_AddRootCert(caRootCertPathByte, caRootCertPathLen);
-                        if (jRet1 != 0)
+                        jRet = DZQZ.CryptBase.CryptoUtils.Crypt_AddRootCert(caRootCertBytes, caRootCertBytesLen);
+                        if (jRet != 0)
                         {
-                            DZQZPdfUtil.log.Error("添加证书链失败 [ " + jRet1.ToString() + " ]" + resMsg);
+                            DZQZPdfUtil.log.Error("添加证书链失败 [ " + jRet.ToString() + " ]" + resMsg);
                             return new Tuple<bool, string>(false, "验证签名失败");
                         }
 
-                        jRet1 = DZQZ.CryptBase.CryptoUtils.Crypt_AddRootCert(rootCertPathCtmp, rootCertPathCLen);
-                        if (jRet1 != 0)
+                        jRet = DZQZ.CryptBase.CryptoUtils.Crypt_AddRootCert(rootCertBytes, rootCertBytesLen);
+                        if (jRet != 0)
                         {
-                            DZQZPdfUtil.log.Error("添加证书链失败 [ " + jRet1.ToString() + " ]" + resMsg);
+                            DZQZPdfUtil.log.Error("添加证书链失败 [ " + jRet.ToString() + " ]" + resMsg);
                             return new Tuple<bool, string>(false, "验证签名失败");
                         }
-                        jRet1 = DZQZ.CryptBase.CryptoUtils.Crypt_VerifyCertValidityEx(jSignCert, jSignCertLen, 3);
-                        if (jRet1 != 0)
+                        jRet = DZQZ.CryptBase.CryptoUtils.Crypt_VerifyCertValidityEx(jSignCert, jSignCertLen, 3);
+                        if (jRet != 0)
                         {
-                            DZQZPdfUtil.log.Error("添加证书链失败 [ " + jRet1.ToString() + " ]" + resMsg);
+                            DZQZPdfUtil.log.Error("添加证书链失败 [ " + jRet.ToString() + " ]" + resMsg);
                             if (i < certNum)
                             {
                                 continue;
@@ -1903,7 +1903,7 @@ namespace DZQZ.SignBase
                     string jSignCertstr = StringUtil.ByteToHexStr(jSignCert, jSignCertLen);
 
                     DZQZPdfUtil.log.Info("开始验证电子签章结构体...");
-                    jRet1 = DZQZCltUtil.yzParseEx(1, esealData, esealDataLen, ref yzVal1, ref yzVal2, yzBuf1, ref yzBuf1Len, yzBuf2, ref yzBuf2Len, ref yzVal3, yzBuf3, ref yzBuf3Len, yzBuf4, ref yzBuf4Len, ref yzVal4, yzBuf5, ref yzBuf5Len, ref yzVal5, jatt, ref jattLen, yzBuf6, ref yzBuf6Len, yzBuf7, ref yzBuf7Len, jtyxq, ref jtyxqLen, yzBuf8, ref yzBuf8Len, jimg, ref jimgLen, ref yzVal6, ref yzVal7, yzBuf9, ref yzBuf9Len, ref yzVal8, yzBuf10, ref yzBuf10Len, ref yzVal9, yzBuf11, ref yzBuf11Len, ref yzVal10);
+                    jRet = DZQZCltUtil.yzParseEx(1, esealData, esealDataLen, ref cipherChoice, ref formatChoice, rootCert, ref rootCertLen, headIdbuf, ref headIdLen, ref headVersion, headVidbuf, ref headVidLen, sealIDbuf, ref sealIDbufLen, ref proType, pro_namebuf, ref pro_nameLen, ref pro_certListType, jatt, ref jattLen, createDatebuf, ref createDateLen, validStartbuf, ref validStartLen, jtyxq, ref jtyxqLen, picTypebuf, ref picTypeLen, jimg, ref jimgLen, ref picWidth, ref picHeight, smuInfobuf, ref smuInfoLen, ref smuInfoFF, minorityNamebuf, ref minorityNameLen, ref minorityNameFF, englishNamebuf, ref englishNameLen, ref englishNameFF);
                     if(String.Compare(Convert.ToBase64String(jatt.Take(jattLen).ToArray()), Convert.ToBase64String(jSignCert.Take(jSignCertLen).ToArray()), false) == 0  || att.Contains(jSignCertstr))
                     {
 

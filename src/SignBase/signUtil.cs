@@ -848,19 +848,19 @@ namespace DZQZ.SignBase
             {
                 string caRootCertPath = exeRoot + "DZQZCert\\caroot" + i.ToString() + ".cer";
                 DZQZPdfUtil.log.Info("caRootCertPath: " + caRootCertPath);
-                FileStream aFile = new FileStream(caRootCertPath, FileMode.Open, FileAccess.Read);
-                byte[] CaRootCert = new byte[aFile.Length];
-                int CaRootCertLen = (int)aFile.Length;
-                aFile.Read(CaRootCert, 0, CaRootCertLen);
-                aFile.Close();
+                FileStream caRootCertFs = new FileStream(caRootCertPath, FileMode.Open, FileAccess.Read);
+                byte[] CaRootCert = new byte[caRootCertFs.Length];
+                int CaRootCertLen = (int)caRootCertFs.Length;
+                caRootCertFs.Read(CaRootCert, 0, CaRootCertLen);
+                caRootCertFs.Close();
 
                 string rootCertPath = exeRoot + "DZQZCert\\root" + i.ToString() + ".cer";
                 DZQZPdfUtil.log.Info("rootCertPath: " + rootCertPath);
-                FileStream aFile1 = new FileStream(rootCertPath, FileMode.Open, FileAccess.Read);
-                byte[] RootCert = new byte[aFile1.Length];
-                int RootCertLen = (int)aFile1.Length;
-                aFile1.Read(RootCert, 0, RootCertLen);
-                aFile1.Close();
+                FileStream rootCertFs = new FileStream(rootCertPath, FileMode.Open, FileAccess.Read);
+                byte[] RootCert = new byte[rootCertFs.Length];
+                int RootCertLen = (int)rootCertFs.Length;
+                rootCertFs.Read(RootCert, 0, RootCertLen);
+                rootCertFs.Close();
 
                 ret = CryptoUtils.Crypt_AddRootCert(CaRootCert, CaRootCertLen);
                 if (ret != 0)
