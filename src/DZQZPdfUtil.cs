@@ -786,15 +786,15 @@ namespace DZQZ
             iText7SignUtil obj = new iText7SignUtil();
             // Item1 is the status also left in the static code field, and Item2 always holds the
             // JSON list, even when it is empty.
-            List<string> titlestr = obj.verifyPdfTmpEx(filePath, out code);
+            List<string> verifyResults = obj.verifyPdfTmpEx(filePath, out code);
             // An empty list overrides whatever code the verifier returned and sets 650.
-            if (titlestr.Count == 0)
+            if (verifyResults.Count == 0)
             {
                 msg = "pdf中没有待验的章!";
                 log.Error(msg);
                 code = 650;
             }
-            String result = Newtonsoft.Json.JsonConvert.SerializeObject(titlestr);
+            String result = Newtonsoft.Json.JsonConvert.SerializeObject(verifyResults);
             if (code == 0)
             {
                 // On success msg carries the JSON array of verification results, not an error
@@ -817,14 +817,14 @@ namespace DZQZ
             msg = "";
             log.Info("开始验证签章sign...");
             iText7SignUtil obj = new iText7SignUtil();
-            List<string> titlestr = obj.verifyPdf(filePath, out code);
-            if (titlestr.Count == 0)
+            List<string> verifyResults = obj.verifyPdf(filePath, out code);
+            if (verifyResults.Count == 0)
             {
                 msg = "pdf中没有待验的章!";
                 log.Error(msg);
                 code = 650;
             }
-            String result = Newtonsoft.Json.JsonConvert.SerializeObject(titlestr);
+            String result = Newtonsoft.Json.JsonConvert.SerializeObject(verifyResults);
             if (code == 0)
             {
                 msg = result;
@@ -847,14 +847,14 @@ namespace DZQZ
             log.Info("开始验证签章...");
             log.Info("verifyFile:" + verifyFile);
             iText7SignUtil obj = new iText7SignUtil();
-            List<string> titlestr = obj.verifyPdfEx(verifyFile, out code);
-            if (titlestr.Count == 0)
+            List<string> verifyResults = obj.verifyPdfEx(verifyFile, out code);
+            if (verifyResults.Count == 0)
             {
                 log.Warn("pdf中没有待验的章!");
                 msg = "文档中没有检索到印章信息，文件验签失败";
                 code = 650;
             }
-            String result = Newtonsoft.Json.JsonConvert.SerializeObject(titlestr);
+            String result = Newtonsoft.Json.JsonConvert.SerializeObject(verifyResults);
             if (code == 0)
             {
                 msg = result;
@@ -895,7 +895,7 @@ namespace DZQZ
                 int keyCount = 0;
                 string prepage = "";
                 // n counts the matches on a page: 1, 2, 3, and 1 again on the next page.
-                int overlapnum = 1;
+                int pageMatchNum = 1;
                 foreach (var item in resultList)
                 {
 
@@ -904,13 +904,13 @@ namespace DZQZ
                     String pageNum = item.getPageNum().ToString();
                     if (pageNum.Equals(prepage))
                     {
-                        overlapnum = overlapnum + 1;
+                        pageMatchNum = pageMatchNum + 1;
                     }
                     else
                     {
-                        overlapnum = 1;
+                        pageMatchNum = 1;
                     }
-                    value = value + x + "," + y + "," + pageNum + "," + overlapnum.ToString();
+                    value = value + x + "," + y + "," + pageNum + "," + pageMatchNum.ToString();
                     keyCount = keyCount + 1;
                     if (keyCount != resultList.Count<TextLocal>())
                     {

@@ -232,14 +232,14 @@ namespace DZQZ.SignBase
 						throw new MyException("验证电子印章结构错误！[ " + rt.ToString() + "]" + ErrorMsg.ToString());
 					}
 					
-					string keyCertbase64 = StringUtil.ByteToHexStr(certBuffer, certLen);
+					string keyCertHex = StringUtil.ByteToHexStr(certBuffer, certLen);
 					
-					string pro_certList1Base64 = StringUtil.ByteToHexStr(pro_certListbuf, pro_certListbufLen);
+					string pro_certListHex = StringUtil.ByteToHexStr(pro_certListbuf, pro_certListbufLen);
 					
-					if (!pro_certList1Base64.Contains(keyCertbase64))
+					if (!pro_certListHex.Contains(keyCertHex))
 					{
-						DZQZPdfUtil.log.Info("pro_certList1Base64:" + pro_certList1Base64);
-						DZQZPdfUtil.log.Info("keyCertbase64:" + keyCertbase64);
+						DZQZPdfUtil.log.Info("pro_certListHex:" + pro_certListHex);
+						DZQZPdfUtil.log.Info("keyCertHex:" + keyCertHex);
 						CloseDev();
 						throw new MyException("当前Usbkey不能盖章！");
 					}

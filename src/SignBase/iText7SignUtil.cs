@@ -403,10 +403,10 @@ namespace DZQZ.SignBase
                 }
                 Stream pdfStreamIn = new MemoryStream(signFile);
                 MemoryStream mWriterStream = new MemoryStream(signFile);
-                PdfReader pdfReader1 = new PdfReader(pdfStreamIn);
+                PdfReader pdfReader = new PdfReader(pdfStreamIn);
 
-                PdfDocument pdfDoc1 = new PdfDocument(new PdfReader(mWriterStream));
-                Rectangle maxPageRect = pdfDoc1.GetPage(SaveValue.pageNum).GetPageSize();
+                PdfDocument pdfDoc = new PdfDocument(new PdfReader(mWriterStream));
+                Rectangle maxPageRect = pdfDoc.GetPage(SaveValue.pageNum).GetPageSize();
                 float maxX = maxPageRect.GetX();
                 float maxY = maxPageRect.GetY();
                 float maxW = maxPageRect.GetWidth();
@@ -419,10 +419,10 @@ namespace DZQZ.SignBase
                     throw new MyException("外送xy参数错误，超过最大尺寸");
                 }
                 MemoryStream signedPdfStream = new MemoryStream();
-                PdfSigner signer2 = new PdfSigner(pdfReader1, signedPdfStream, new StampingProperties().UseAppendMode());
-                PdfSignatureAppearance fa = signer2.GetSignatureAppearance();
-                fa.SetReason("文档校验").SetContact("国家税务总局");
-                signer2.GetFieldName();
+                PdfSigner pdfSigner = new PdfSigner(pdfReader, signedPdfStream, new StampingProperties().UseAppendMode());
+                PdfSignatureAppearance appearance = pdfSigner.GetSignatureAppearance();
+                appearance.SetReason("文档校验").SetContact("国家税务总局");
+                pdfSigner.GetFieldName();
                 
                 ImageData imgData = ImageDataFactory.Create(imgFileData);
                 float x = SaveValue.x;
@@ -446,9 +446,9 @@ namespace DZQZ.SignBase
                 
                 imgData.SetColorTransform(0xFF0000);
                 Rectangle rect = new Rectangle(x, y, imgWidth, imgHeight);
-                fa.SetPageRect(rect).SetPageNumber(SaveValue.pageNum).SetSignatureGraphic(imgData).SetRenderingMode(RenderingMode.GRAPHIC);
+                appearance.SetPageRect(rect).SetPageNumber(SaveValue.pageNum).SetSignatureGraphic(imgData).SetRenderingMode(RenderingMode.GRAPHIC);
                 DZQZPdfUtil.log.Debug("签章预留空间estimatedSize:" + estimatedSize.ToString());
-                signer2.SignExternalContainer(external, estimatedSize);
+                pdfSigner.SignExternalContainer(external, estimatedSize);
                 res = true;
                 byte[] tmparr = signedPdfStream.ToArray();
                 SaveValue.outFileStream = null;
@@ -462,9 +462,9 @@ namespace DZQZ.SignBase
                     {
                         File.Delete(outFilePath);
                     }
-                    FileStream filestreameout2 = new FileStream(outFilePath, FileMode.Create);
-                    filestreameout2.Write(tmparr, 0, tmparr.Length);
-                    filestreameout2.Close();
+                    FileStream outFile = new FileStream(outFilePath, FileMode.Create);
+                    outFile.Write(tmparr, 0, tmparr.Length);
+                    outFile.Close();
                 }
                 isAddSize = false;
                 size = 0;

@@ -415,7 +415,7 @@ namespace DZQZ.SignBase
             vsr.uName = "";
             vsr.qzName = "";
             int ret = 0;
-            var szErrMsg1 = new StringBuilder("", 256);
+            var szErrMsg = new StringBuilder("", 256);
             int iErrMsgMaxLen = 0;
 
             DZQZPdfUtil.log.Info("开始RSA离线验签");
@@ -434,8 +434,8 @@ namespace DZQZ.SignBase
                 if (ret != 0)
                 {
                     iErrMsgMaxLen = 256;
-                    CryptoUtils.Crypt_GetErrorMsg(ret, szErrMsg1, iErrMsgMaxLen);
-                    DZQZPdfUtil.log.Error("[" + caRootCertPath + "]读取文件失败:" + szErrMsg1.ToString());
+                    CryptoUtils.Crypt_GetErrorMsg(ret, szErrMsg, iErrMsgMaxLen);
+                    DZQZPdfUtil.log.Error("[" + caRootCertPath + "]读取文件失败:" + szErrMsg.ToString());
                     CaRootCert = new byte[0];
                     CaRootCertLen = 0;
                 }
@@ -448,9 +448,9 @@ namespace DZQZ.SignBase
                 if (ret != 0)
                 {
                     iErrMsgMaxLen = 256;
-                    CryptoUtils.Crypt_GetErrorMsg(ret, szErrMsg1, iErrMsgMaxLen);
+                    CryptoUtils.Crypt_GetErrorMsg(ret, szErrMsg, iErrMsgMaxLen);
                     vsr.errCode = ret;
-                    vsr.errMssage = "无法验证证书信任链！ [ " + ret + " ]" + szErrMsg1.ToString();
+                    vsr.errMssage = "无法验证证书信任链！ [ " + ret + " ]" + szErrMsg.ToString();
                     DZQZPdfUtil.log.Error(JsonConvert.SerializeObject(vsr) + "请检查文件[" + rootCertPath + "]");
                     if (i >= certNum)
                     {
@@ -480,11 +480,11 @@ namespace DZQZ.SignBase
                 if (ret != 0)
                 {
                     iErrMsgMaxLen = 256;
-                    CryptoUtils.Crypt_GetErrorMsg(ret, szErrMsg1, iErrMsgMaxLen);
+                    CryptoUtils.Crypt_GetErrorMsg(ret, szErrMsg, iErrMsgMaxLen);
                     vsr.errCode = ret;
-                    vsr.errMssage = "验证签名失败  " + szErrMsg1.ToString();
+                    vsr.errMssage = "验证签名失败  " + szErrMsg.ToString();
                     vsr.resultStr = "验证签名失败!具体错误原因参见错误信息！";
-                    DZQZPdfUtil.log.Error("验证签名失败  " + szErrMsg1.ToString());
+                    DZQZPdfUtil.log.Error("验证签名失败  " + szErrMsg.ToString());
                     if (i >= certNum)
                     {
                         return JsonConvert.SerializeObject(vsr);
@@ -571,7 +571,7 @@ namespace DZQZ.SignBase
 
             var outStrinfo2 = new StringBuilder("");
 
-            var szErrMsg1 = new StringBuilder("", 256);
+            var szErrMsg = new StringBuilder("", 256);
             int ret = 0;
             int iErrMsgMaxLen = 0;
 
@@ -761,16 +761,16 @@ namespace DZQZ.SignBase
             string eDate = Encoding.Default.GetString(eSealETime.Take(eSealETimeLen).ToArray());
             string dateNow = Encoding.Default.GetString(finger.Take(fingerLen).ToArray());
             string nowTime = DateTime.Now.ToString("u").Replace("Z", "");
-            DateTime eDate1;
+            DateTime eDateTime;
             if (!eDate.Contains("-"))
             {
-                eDate1 = DateTime.ParseExact(eDate, "yyyyMMddHHmmss", CultureInfo.CurrentCulture);
+                eDateTime = DateTime.ParseExact(eDate, "yyyyMMddHHmmss", CultureInfo.CurrentCulture);
             }
             else
             {
-                eDate1 = DateTime.Parse(eDate);
+                eDateTime = DateTime.Parse(eDate);
             }
-            if (DateTime.Parse(nowTime) > eDate1 && DateTime.Parse(dateNow) > eDate1)
+            if (DateTime.Parse(nowTime) > eDateTime && DateTime.Parse(dateNow) > eDateTime)
             {
                 ret = 0x1006;
                 vsr.errCode = ret;
@@ -780,7 +780,7 @@ namespace DZQZ.SignBase
                 return JsonConvert.SerializeObject(vsr);
             }
             int expiredCode = 0;
-            if ((DateTime.Parse(nowTime) > eDate1) && (DateTime.Parse(dateNow) <= eDate1))
+            if ((DateTime.Parse(nowTime) > eDateTime) && (DateTime.Parse(dateNow) <= eDateTime))
             {
                 ret = 0x1001;
                 expiredCode = ret;
@@ -835,10 +835,10 @@ namespace DZQZ.SignBase
             if (ret != 0)
             {
                 iErrMsgMaxLen = 256;
-                CryptoUtils.Crypt_GetErrorMsg(ret, szErrMsg1, iErrMsgMaxLen);
+                CryptoUtils.Crypt_GetErrorMsg(ret, szErrMsg, iErrMsgMaxLen);
                 vsr.errCode = ret;
-                vsr.errMssage = "验证签章结构体签名错误！ [ " + ret + " ]" + szErrMsg1.ToString();
-                DZQZPdfUtil.log.Error("验证签名失败  " + szErrMsg1.ToString());
+                vsr.errMssage = "验证签章结构体签名错误！ [ " + ret + " ]" + szErrMsg.ToString();
+                DZQZPdfUtil.log.Error("验证签名失败  " + szErrMsg.ToString());
                 return JsonConvert.SerializeObject(vsr);
             }
             DZQZPdfUtil.log.Info("SM2离线验签成功...");
@@ -866,10 +866,10 @@ namespace DZQZ.SignBase
                 if (ret != 0)
                 {
                     iErrMsgMaxLen = 256;
-                    CryptoUtils.Crypt_GetErrorMsg(ret, szErrMsg1, iErrMsgMaxLen);
+                    CryptoUtils.Crypt_GetErrorMsg(ret, szErrMsg, iErrMsgMaxLen);
                     vsr.errCode = ret;
-                    vsr.errMssage = "添加证书链失败 [ " + ret + " ]" + szErrMsg1.ToString();
-                    DZQZPdfUtil.log.Error("验证签名失败  " + szErrMsg1.ToString());
+                    vsr.errMssage = "添加证书链失败 [ " + ret + " ]" + szErrMsg.ToString();
+                    DZQZPdfUtil.log.Error("验证签名失败  " + szErrMsg.ToString());
                     if (i >= certNum)
                     {
                         return JsonConvert.SerializeObject(vsr);
@@ -880,10 +880,10 @@ namespace DZQZ.SignBase
                 if (ret != 0)
                 {
                     iErrMsgMaxLen = 256;
-                    CryptoUtils.Crypt_GetErrorMsg(ret, szErrMsg1, iErrMsgMaxLen);
+                    CryptoUtils.Crypt_GetErrorMsg(ret, szErrMsg, iErrMsgMaxLen);
                     vsr.errCode = ret;
-                    vsr.errMssage = "添加证书链失败 [ " + ret + " ]" + szErrMsg1.ToString();
-                    DZQZPdfUtil.log.Error("验证签名失败  " + szErrMsg1.ToString());
+                    vsr.errMssage = "添加证书链失败 [ " + ret + " ]" + szErrMsg.ToString();
+                    DZQZPdfUtil.log.Error("验证签名失败  " + szErrMsg.ToString());
                     if (i >= certNum)
                     {
                         return JsonConvert.SerializeObject(vsr);
@@ -895,10 +895,10 @@ namespace DZQZ.SignBase
                 if (ret != 0)
                 {
                     iErrMsgMaxLen = 256;
-                    CryptoUtils.Crypt_GetErrorMsg(ret, szErrMsg1, iErrMsgMaxLen);
+                    CryptoUtils.Crypt_GetErrorMsg(ret, szErrMsg, iErrMsgMaxLen);
                     vsr.errCode = ret;
-                    vsr.errMssage = "验证证书链失败 [ " + ret + " ]" + szErrMsg1.ToString();
-                    DZQZPdfUtil.log.Error("验证签名失败  " + szErrMsg1.ToString());
+                    vsr.errMssage = "验证证书链失败 [ " + ret + " ]" + szErrMsg.ToString();
+                    DZQZPdfUtil.log.Error("验证签名失败  " + szErrMsg.ToString());
                     if (i >= certNum)
                     {
                         return JsonConvert.SerializeObject(vsr);
@@ -912,9 +912,9 @@ namespace DZQZ.SignBase
             }
 
             // 获取授权
-            string str = StringUtil.ByteToHexStr(userCert, userCertLen);
-            string outStr1 = StringUtil.ByteToHexStr(signp7Data, signp7DataLen);
-            if (!str.Contains(outStr1))
+            string userCertHex = StringUtil.ByteToHexStr(userCert, userCertLen);
+            string signp7DataHex = StringUtil.ByteToHexStr(signp7Data, signp7DataLen);
+            if (!userCertHex.Contains(signp7DataHex))
             {
                 vsr.errCode = 0x1005;
                 vsr.errMssage = " 签章有问题，该用户无权盖章！";
@@ -928,9 +928,9 @@ namespace DZQZ.SignBase
             byte[] SrcHash = new byte[64];
             int SrcHashLen = 64;
 
-            SM3Digest digest1 = new SM3Digest();
-            digest1.BlockUpdate(srcData, 0, srcData.Length);
-            digest1.DoFinal(SrcHash, 0);
+            SM3Digest digest = new SM3Digest();
+            digest.BlockUpdate(srcData, 0, srcData.Length);
+            digest.DoFinal(SrcHash, 0);
             SrcHashLen = 32;
 
             int is_same;
