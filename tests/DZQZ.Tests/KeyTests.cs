@@ -8,7 +8,7 @@ using Xunit;
 
 namespace DZQZ.Tests
 {
-    /// <summary>The seal, key and signature jobs that run on the native stand-ins.</summary>
+    /// <summary>The seal, key and signature operations that run on the native stand-ins.</summary>
     public class KeyTests
     {
         readonly DZQZPdfUtil util = new DZQZPdfUtil();

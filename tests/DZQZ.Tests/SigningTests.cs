@@ -7,7 +7,7 @@ using Xunit;
 
 namespace DZQZ.Tests
 {
-    /// <summary>The signing and checking jobs, as a COM caller calls them, on the key stand-in.</summary>
+    /// <summary>The signing and checking operations, as a COM caller calls them, on the key stand-in.</summary>
     public class SigningTests
     {
         readonly DZQZPdfUtil util = new DZQZPdfUtil();

@@ -6,8 +6,8 @@ using Xunit;
 
 namespace DZQZ.Tests
 {
-    /// <summary>The jobs that need no key and no seal, through DZQZPdfUtil as a COM caller calls them.</summary>
-    public class PdfJobsTests
+    /// <summary>The operations that need no key and no seal, through DZQZPdfUtil as a COM caller calls them.</summary>
+    public class PdfDocumentTests
     {
         readonly DZQZPdfUtil util = new DZQZPdfUtil();
 
