@@ -579,40 +579,40 @@ namespace DZQZ.SignBase
             int versionIdentify = 0x333324; // 版本标识
             int cipherChoice = 0;       // 签章结构体 算法标志
 
-            ///签章基本数据
-            byte[] ssbd = new byte[MAX_BUF];
-            int ssbdMaxLen = MAX_BUF;
+            ///签章人证书
+            byte[] selfCert = new byte[MAX_BUF];
+            int selfCertLen = MAX_BUF;
 
-            ///签章数据
-            byte[] signData = new byte[MAX_BUF * 2];
-            int signDataLen = MAX_BUF * 2;
+            ///时间戳
+            byte[] timeStamp = new byte[MAX_BUF * 2];
+            int timeStampLen = MAX_BUF * 2;
 
-            ///签章方式
-            int type = 4;
+            ///版本
+            int nVersion = 4;
 
             ///印章结构数据
             byte[] seal = new byte[MAX_BUF * 10];
             int sealLen = MAX_BUF * 10;
 
-            ///指纹
-            byte[] finger = new byte[32];
-            int fingerLen = 32;
+            ///签章时间
+            byte[] generalizedTime = new byte[32];
+            int generalizedTimeLen = 32;
 
-            ///签章算法+公钥 
-            byte[] p7srcCert = new byte[64];
-            int p7srcCertLen = 64;
+            ///原文杂凑值
+            byte[] dataHash = new byte[64];
+            int dataHashLen = 64;
 
-            ///加密公钥
-            byte[] encryptPublicKey = new byte[512];
-            int encryptPublicKeyLen = 512;
+            ///属性信息
+            byte[] propertyInfo = new byte[512];
+            int propertyInfoLen = 512;
 
-            ///时间戳
-            byte[] timestamp = new byte[MAX_BUF];
-            int timestampLen = MAX_BUF;
+            ///扩展数据
+            byte[] extDatas = new byte[MAX_BUF];
+            int extDatasLen = MAX_BUF;
 
             DZQZPdfUtil.log.Info("开始解析电子签章...");
-            ret = DZQZCltUtil.QzParse(SealStructData, SealStructData_len, ref versionIdentify, ref cipherChoice, ssbd, ref ssbdMaxLen, signData, ref signDataLen, ref type,
-                seal, ref sealLen, finger, ref fingerLen, p7srcCert, ref p7srcCertLen, encryptPublicKey, ref encryptPublicKeyLen, timestamp, ref timestampLen);
+            ret = DZQZCltUtil.QzParse(SealStructData, SealStructData_len, ref versionIdentify, ref cipherChoice, selfCert, ref selfCertLen, timeStamp, ref timeStampLen, ref nVersion,
+                seal, ref sealLen, generalizedTime, ref generalizedTimeLen, dataHash, ref dataHashLen, propertyInfo, ref propertyInfoLen, extDatas, ref extDatasLen);
 
             if (ret == 0)
             {
@@ -756,10 +756,10 @@ namespace DZQZ.SignBase
                 return JsonConvert.SerializeObject(vsr);
             }
             DZQZPdfUtil.log.Info("结束验证电子签章结构体...");
-            string outStrinfo = Encoding.Default.GetString(sealMakeTime.Take(sealMakeTimeLen).ToArray());
+            string sealMakeTimeStr = Encoding.Default.GetString(sealMakeTime.Take(sealMakeTimeLen).ToArray());
             string bDate = Encoding.Default.GetString(eSealBTime.Take(eSealBTimeLen).ToArray());
             string eDate = Encoding.Default.GetString(eSealETime.Take(eSealETimeLen).ToArray());
-            string dateNow = Encoding.Default.GetString(finger.Take(fingerLen).ToArray());
+            string signDate = Encoding.Default.GetString(generalizedTime.Take(generalizedTimeLen).ToArray());
             string nowTime = DateTime.Now.ToString("u").Replace("Z", "");
             DateTime eDateTime;
             if (!eDate.Contains("-"))
@@ -770,7 +770,7 @@ namespace DZQZ.SignBase
             {
                 eDateTime = DateTime.Parse(eDate);
             }
-            if (DateTime.Parse(nowTime) > eDateTime && DateTime.Parse(dateNow) > eDateTime)
+            if (DateTime.Parse(nowTime) > eDateTime && DateTime.Parse(signDate) > eDateTime)
             {
                 ret = 0x1006;
                 vsr.errCode = ret;
@@ -780,7 +780,7 @@ namespace DZQZ.SignBase
                 return JsonConvert.SerializeObject(vsr);
             }
             int expiredCode = 0;
-            if ((DateTime.Parse(nowTime) > eDateTime) && (DateTime.Parse(dateNow) <= eDateTime))
+            if ((DateTime.Parse(nowTime) > eDateTime) && (DateTime.Parse(signDate) <= eDateTime))
             {
                 ret = 0x1001;
                 expiredCode = ret;
@@ -790,14 +790,14 @@ namespace DZQZ.SignBase
                 DZQZPdfUtil.log.Error("印章已失效,但是签章时未失效！[ " + ret + " ]" + "签章日期错误或印章已经失效！");
             }
 
-            int certLen = SealStructData_len + 1024 + 10240;
-            byte[] cert = new byte[certLen];
-            byte[] signp7Data = new byte[MAX_BUF];
-            int signp7DataLen = MAX_BUF;
-            byte[] snF = new byte[32];
-            int snFLen = 32;
-            byte[] signCert = new byte[MAX_BUF * 5];
-            int signCertLen = MAX_BUF * 5;
+            int tbsSignLen = SealStructData_len + 1024 + 10240;
+            byte[] tbsSign = new byte[tbsSignLen];
+            byte[] signerCert = new byte[MAX_BUF];
+            int signerCertLen = MAX_BUF;
+            byte[] signAlg = new byte[32];
+            int signAlgLen = 32;
+            byte[] signatureValue = new byte[MAX_BUF * 5];
+            int signatureValueLen = MAX_BUF * 5;
             byte[] signTime = new byte[32];
             int signTimeLen = 32;
             int src_cert_len = 0;
@@ -806,11 +806,11 @@ namespace DZQZ.SignBase
             DZQZPdfUtil.log.Info("开始拆分签章结构体...");
             ret = DZQZCltUtil.QzSplit(
                 SealStructData, SealStructData.Length, // 签章结构体
-                cert, ref certLen,          // 电子印章
-                signp7Data, ref signp7DataLen, // 签名值
-                snF, ref snFLen,            // 时间戳摘要
-                signCert, ref signCertLen,  // 时间戳
-                signTime, ref signTimeLen,  // 机构公钥证书链
+                tbsSign, ref tbsSignLen,          // 待签名数据
+                signerCert, ref signerCertLen, // 签章人证书
+                signAlg, ref signAlgLen,            // 签名算法
+                signatureValue, ref signatureValueLen,  // 签名值
+                signTime, ref signTimeLen,  // 时间戳
                 ref src_cert_len);
 
             if (ret == 0)
@@ -831,7 +831,7 @@ namespace DZQZ.SignBase
             string exeRoot = AppDomain.CurrentDomain.BaseDirectory;
 
             DZQZPdfUtil.log.Info("开始SM2离线验签...");
-            ret = CryptoUtils.Crypt_SoftVerifySign(cert, certLen, CryptoUtils.CRYPT_ALGID_SM2_SM3, 32, signCert, signCertLen, signp7Data, signp7DataLen);
+            ret = CryptoUtils.Crypt_SoftVerifySign(tbsSign, tbsSignLen, CryptoUtils.CRYPT_ALGID_SM2_SM3, 32, signatureValue, signatureValueLen, signerCert, signerCertLen);
             if (ret != 0)
             {
                 iErrMsgMaxLen = 256;
@@ -891,7 +891,7 @@ namespace DZQZ.SignBase
                     else { continue; }
                 }
 
-                ret = CryptoUtils.Crypt_VerifyCertValidityEx(signp7Data, signp7DataLen, 3);
+                ret = CryptoUtils.Crypt_VerifyCertValidityEx(signerCert, signerCertLen, 3);
                 if (ret != 0)
                 {
                     iErrMsgMaxLen = 256;
@@ -913,8 +913,8 @@ namespace DZQZ.SignBase
 
             // 获取授权
             string userCertHex = StringUtil.ByteToHexStr(userCert, userCertLen);
-            string signp7DataHex = StringUtil.ByteToHexStr(signp7Data, signp7DataLen);
-            if (!userCertHex.Contains(signp7DataHex))
+            string signerCertHex = StringUtil.ByteToHexStr(signerCert, signerCertLen);
+            if (!userCertHex.Contains(signerCertHex))
             {
                 vsr.errCode = 0x1005;
                 vsr.errMssage = " 签章有问题，该用户无权盖章！";
@@ -934,7 +934,7 @@ namespace DZQZ.SignBase
             SrcHashLen = 32;
 
             int is_same;
-            if (string.Compare(Convert.ToBase64String(SrcHash.Take(SrcHashLen).ToArray()), Convert.ToBase64String(p7srcCert.Take(p7srcCertLen).ToArray())) != 0)
+            if (string.Compare(Convert.ToBase64String(SrcHash.Take(SrcHashLen).ToArray()), Convert.ToBase64String(dataHash.Take(dataHashLen).ToArray())) != 0)
             {
                 is_same = 0;
             }
@@ -952,7 +952,7 @@ namespace DZQZ.SignBase
             }
 
             vsr.sealUserCert = Convert.ToBase64String(userCert.Take(userCertLen).ToArray());
-            vsr.sealQzCert = Convert.ToBase64String(signp7Data.Take(signp7DataLen).ToArray());
+            vsr.sealQzCert = Convert.ToBase64String(signerCert.Take(signerCertLen).ToArray());
             vsr.sealMakeCert = Convert.ToBase64String(nTempBuff.Take(nTempBuffMaxLen).ToArray());
             if (is_same == 1 && expiredCode == 0)
             {
@@ -961,8 +961,8 @@ namespace DZQZ.SignBase
             }
             vsr.bDate = bDate;
             vsr.eDate = eDate;
-            vsr.qzDate = dateNow;
-            vsr.sealMakeTime = outStrinfo;
+            vsr.qzDate = signDate;
+            vsr.sealMakeTime = sealMakeTimeStr;
 
             int cert_choice = 0x41b;
             int nBuffLen = 512;
@@ -976,7 +976,7 @@ namespace DZQZ.SignBase
             vsr.uName = Encoding.UTF8.GetString(nBuff.Take(nBuffMaxLen).ToArray());
 
             nBuffMaxLen = MAX_BUF;
-            ret = CryptoUtils.GetCertInfo(signp7DataLen, signp7Data.Take(signp7DataLen).ToArray(), cert_choice, ref nBuffLen, ref nBuffMaxLen, nBuff);
+            ret = CryptoUtils.GetCertInfo(signerCertLen, signerCert.Take(signerCertLen).ToArray(), cert_choice, ref nBuffLen, ref nBuffMaxLen, nBuff);
             vsr.qzName = Encoding.UTF8.GetString(nBuff.Take(nBuffMaxLen).ToArray());
 
             nBuffMaxLen = MAX_BUF;
@@ -991,7 +991,7 @@ namespace DZQZ.SignBase
 
             try
             {
-                vsr.out_timeStample = Encoding.Default.GetString(signData, 0, signDataLen);
+                vsr.out_timeStample = Encoding.Default.GetString(timeStamp, 0, timeStampLen);
             }
             catch
             {
