@@ -1825,15 +1825,15 @@ namespace DZQZ.SignBase
                 // 可分别判断缓冲区是否足够，如不够，则申请足够空间，然后重新执行接口
                 byte[] jSignCert = new byte[MAX_BUF];
                 int jSignCertLen = MAX_BUF;
-                byte[] jEncodeCert = new byte[32];
-                int jEncodeCertLen = 32;
+                byte[] jSignAlg = new byte[32];
+                int jSignAlgLen = 32;
                 byte[] jSignData = new byte[20480];
                 int jSignDataLen = 20480;
-                byte[] jCertChain = new byte[32];
-                int jCertChainLen = 32;
-                int jCertNum = 0;
+                byte[] jTimeStamp = new byte[32];
+                int jTimeStampLen = 32;
+                int jFormatChoice = 0;
                 DZQZPdfUtil.log.Info("开始拆分签章结构体...");
-                jRet = DZQZCltUtil.QzSplit(signData, signData.Length, jSealStru, ref jSealStruLen, jSignCert, ref jSignCertLen, jEncodeCert, ref jEncodeCertLen, jSignData, ref jSignDataLen, jCertChain, ref jCertChainLen, ref jCertNum);
+                jRet = DZQZCltUtil.QzSplit(signData, signData.Length, jSealStru, ref jSealStruLen, jSignCert, ref jSignCertLen, jSignAlg, ref jSignAlgLen, jSignData, ref jSignDataLen, jTimeStamp, ref jTimeStampLen, ref jFormatChoice);
                 if (jRet != 0)
                 {
                     DZQZPdfUtil.log.Error("签章结构体错误！[ " + jRet.ToString() + " ]");
