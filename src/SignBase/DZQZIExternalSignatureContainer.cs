@@ -75,8 +75,6 @@ namespace DZQZ.SignBase
                    {
 
 
-                    string rt_container = SaveValue.container;
-                    string rt_provider = SaveValue.provider;
                     uint dwProvType = SaveValue.dwProvType;
                     hProv = new IntPtr(SaveValue.inthProv);
 

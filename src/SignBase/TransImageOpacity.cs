@@ -108,13 +108,11 @@ namespace DZQZ.SignBase
             int row = 1;
             int width = imageset.Width / column;  //图片切割宽度。
             int height = imageset.Height / row;   //图片切割高度。
-            string filename_param = null;   //切割后文件的名字前面部分
             for (decimal h = 0; h < row; h++)
             {
                 for (decimal w = 0; w < column; w++)
                 {
                     Image img = null;
-                    filename_param = h + "," + w + ".png";
                     if (w == decimal.Subtract(column, 1) && imageset.Width % column != 0)//最后一列，判断是否除不尽
                     {
                         img = new Bitmap(width + imageset.Width % column, height + imageset.Height % row);

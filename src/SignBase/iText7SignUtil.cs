@@ -30,7 +30,6 @@ namespace DZQZ.SignBase
             Boolean res = false;
             int estimatedSize = 60000;
             IExternalSignatureContainer external = new DZQZIExternalSignatureContainer();
-            int flag = 0;
             DZQZPdfUtil.log.Info("开始用iText签章...");
             if (SaveValue.dwProvType == 1)
             {
@@ -61,10 +60,6 @@ namespace DZQZ.SignBase
                 float y = SaveValue.y;
                 float imgHeight = imageData.GetHeight();
                 float imgWidth = imageData.GetWidth();
-                float dx = imageData.GetDpiX();
-                float dy = imageData.GetDpiY();
-                imgHeight = imageData.GetHeight();
-                imgWidth = imageData.GetWidth();
                 if (imgHeight < 60)
                 {
                     imgHeight = 30;
@@ -92,7 +87,6 @@ namespace DZQZ.SignBase
                 {
                     estimatedSize = estimatedSize + (DZQZIExternalSignatureContainer.dzqzLen - estimatedSize);
                     size = estimatedSize;
-                    flag++;
                     isAddSize = true;
                     DZQZPdfUtil.log.Error(ex.Message);
                     resMsg = ex.Message;
@@ -125,7 +119,6 @@ namespace DZQZ.SignBase
             Boolean res = false;
             int estimatedSize = 61024;
             IExternalSignatureContainer external = new DZQZIExternalSignatureContainer();
-            int flag = 0;
             DZQZPdfUtil.log.Info("开始用iText签章...");
             if (File.Exists(outFilePath))
             {
@@ -226,7 +219,6 @@ namespace DZQZ.SignBase
                 {
                     estimatedSize = estimatedSize + (DZQZIExternalSignatureContainer.dzqzLen - estimatedSize);
                     size = estimatedSize;
-                    flag++;
                     isAddSize = true;
                     DZQZPdfUtil.log.Error(ex.Message);
                     resMsg = ex.Message;
@@ -257,7 +249,6 @@ namespace DZQZ.SignBase
             Boolean res = false;
             int estimatedSize = 61024;
             IExternalSignatureContainer external = new DZQZIExternalSignatureContainer();
-            int flag = 0;
             DZQZPdfUtil.log.Info("开始用iText签章...");
             if (File.Exists(outFilePath))
             {
@@ -351,7 +342,6 @@ namespace DZQZ.SignBase
                 {
                     estimatedSize = estimatedSize + (DZQZIExternalSignatureContainer.dzqzLen - estimatedSize);
                     size = estimatedSize;
-                    flag++;
                     isAddSize = true;
                     DZQZPdfUtil.log.Error(ex.Message);
                     resMsg = ex.Message;
@@ -381,7 +371,6 @@ namespace DZQZ.SignBase
             Boolean res = false;
             int estimatedSize = 60000;
             IExternalSignatureContainer external = new DZQZIExternalSignatureContainer();
-            int flag = 0;
             DZQZPdfUtil.log.Info("开始用iText签章...");
             if (SaveValue.dwProvType == 1)
             {
@@ -394,7 +383,6 @@ namespace DZQZ.SignBase
            
             DZQZPdfUtil.log.Debug("imgFileDataLen:" + imgFileData.Length.ToString());
 
-            MemoryStream pdfOutStream = new MemoryStream();
             try
             {
                 if (true == isAddSize)
@@ -429,10 +417,6 @@ namespace DZQZ.SignBase
                 float y = SaveValue.y;
                 float imgHeight = imgData.GetHeight();
                 float imgWidth = imgData.GetWidth();
-                float dx = imgData.GetDpiX();
-                float dy = imgData.GetDpiY();
-                imgHeight = imgData.GetHeight();
-                imgWidth = imgData.GetWidth();
                 if (imgHeight < 60)
                 {
                     imgHeight = 30;
@@ -477,7 +461,6 @@ namespace DZQZ.SignBase
                 {
                     estimatedSize = DZQZIExternalSignatureContainer.dzqzLen;
                     size = estimatedSize;
-                    flag++;
                     isAddSize = true;
                     DZQZPdfUtil.log.Error(ex.Message);
                     resMsg = ex.Message;
@@ -516,7 +499,6 @@ namespace DZQZ.SignBase
             Boolean res = false;
             int estimatedSize = 61024;
             IExternalSignatureContainer external = new DZQZIExternalSignatureContainer();
-            int flag = 0;
             DZQZPdfUtil.log.Info("开始用iText签章...");
             if (File.Exists(outFilePath))
             {
@@ -664,7 +646,6 @@ namespace DZQZ.SignBase
                 {
                     estimatedSize = estimatedSize + (DZQZIExternalSignatureContainer.dzqzLen - estimatedSize);
                     size = estimatedSize;
-                    flag++;
                     isAddSize = true;
                     DZQZPdfUtil.log.Error(ex.Message);
                     resMsg = ex.Message;
@@ -698,7 +679,6 @@ namespace DZQZ.SignBase
             Boolean res = false;
             int estimatedSize = 61024;
             IExternalSignatureContainer external = new DZQZIExternalSignatureContainer();
-            int flag = 0;
             DZQZPdfUtil.log.Info("开始用iText签章...");
             if (File.Exists(outFilePath))
             {
@@ -910,7 +890,6 @@ namespace DZQZ.SignBase
                 {
                     estimatedSize = estimatedSize + (DZQZIExternalSignatureContainer.dzqzLen - estimatedSize);
                     size = estimatedSize;
-                    flag++;
                     isAddSize = true;
                     DZQZPdfUtil.log.Error(ex.Message);
                     resMsg = ex.Message;
@@ -944,7 +923,6 @@ namespace DZQZ.SignBase
             Boolean res = false;
             int estimatedSize = 61024;
             IExternalSignatureContainer external = new DZQZIExternalSignatureContainer();
-            int flag = 0;
             DZQZPdfUtil.log.Info("开始用iText签章...");
             if (File.Exists(outFilePath))
             {
@@ -1079,7 +1057,6 @@ namespace DZQZ.SignBase
                 {
                     estimatedSize = estimatedSize + (DZQZIExternalSignatureContainer.dzqzLen - estimatedSize);
                     size = estimatedSize;
-                    flag++;
                     isAddSize = true;
                     DZQZPdfUtil.log.Error(ex.Message);
                     resMsg = ex.Message;
@@ -1112,7 +1089,6 @@ namespace DZQZ.SignBase
             Boolean res = false;
             int estimatedSize = 61024;
             IExternalSignatureContainer external = new DZQZIExternalSignatureContainer();
-            int flag = 0;
             DZQZPdfUtil.log.Info("开始用iText签章...");
             if (File.Exists(outFilePath))
             {
@@ -1210,7 +1186,6 @@ namespace DZQZ.SignBase
                 {
                     estimatedSize = estimatedSize + (DZQZIExternalSignatureContainer.dzqzLen - estimatedSize);
                     size = estimatedSize;
-                    flag++;
                     isAddSize = true;
                     DZQZPdfUtil.log.Error(ex.Message);
                     resMsg = ex.Message;
@@ -1280,9 +1255,6 @@ namespace DZQZ.SignBase
             code = 0;
             string verifRes = "";
             List<string> resList = new List<string>();
-            List<string> signNameList = new List<string>();
-            JsonResult JR = new JsonResult();
-            List<string> JRInfo = new List<string>();
             try
             {
                 PdfReader pdfReader = null;
@@ -1343,9 +1315,6 @@ namespace DZQZ.SignBase
             code = 0;
             string resMsg = "";
             List<string> resList = new List<string>();
-            List<string> signNameList = new List<string>();
-            JsonResult JR = new JsonResult();
-            List<string> JRInfo = new List<string>();
             try
             {
                 PdfReader pdfReader = null;
@@ -1405,9 +1374,6 @@ namespace DZQZ.SignBase
         public List<string> verifyPdfEx(string pdf, out int code)
         {
             List<string> resList = new List<string>();
-            List<string> signNameList = new List<string>();
-            JsonResult JR = new JsonResult();
-            List<string> JRInfo = new List<string>();
             try
             {
                 PdfReader pdfReader = new PdfReader(new System.IO.MemoryStream(Convert.FromBase64String(pdf)));
@@ -1439,7 +1405,6 @@ namespace DZQZ.SignBase
         {
             DZQZPdfUtil.log.Info("获取PDF中图片信息...");
             string resMsg = "";
-            JsonResult JR = new JsonResult();
             IList<String> signedNames = new List<string>();
             try
             {
@@ -1600,8 +1565,6 @@ namespace DZQZ.SignBase
         {
             DZQZPdfUtil.log.Info("删除签名域...");
             DZQZPdfUtil.log.Info("signatureName:" + signatureName);
-            JsonResult JR = new JsonResult();
-            List<string> JRInfo = new List<string>();
             try
             {
                 PdfReader pdfReader;
@@ -1644,8 +1607,6 @@ namespace DZQZ.SignBase
         {
             DZQZPdfUtil.log.Info("删除签名域...");
             DZQZPdfUtil.log.Info("signatureName:" + signatureName);
-            JsonResult JR = new JsonResult();
-            List<string> JRInfo = new List<string>();
             try
             {
                 PdfReader pdfReader;
@@ -1924,7 +1885,6 @@ namespace DZQZ.SignBase
         {
             List<TextLocal> textLocalList = new List<TextLocal>();
             DZQZPdfUtil.log.Info("开始获取pdf关键字位置信息...");
-            MemoryStream pdfOutStream = new MemoryStream();
             try
             {
                 PdfDocument pdfDocQ = new PdfDocument(new PdfReader(new System.IO.MemoryStream(signFile)));
