@@ -182,8 +182,8 @@ namespace DZQZ
             try
             {
                 log.Info("开始签章sign...");
-                string titlestr = "";
-                if (obj.sign(signFile, outFilePath, imgData, out titlestr))
+                string resMsg = "";
+                if (obj.sign(signFile, outFilePath, imgData, out resMsg))
                 {
                     code = 0;
                     msg = "签名成功";
@@ -191,7 +191,7 @@ namespace DZQZ
                 else
                 {
                     code = -1;
-                    msg = "签名失败:" + titlestr;
+                    msg = "签名失败:" + resMsg;
                 }
                 log.Info("结束签章sign...");
             }
@@ -276,8 +276,8 @@ namespace DZQZ
             try
             {
                 log.Info("开始签章sign...");
-                string titlestr = "";
-                if (obj.signEx(signFile, outFilePath, imgData, out titlestr, type))
+                string resMsg = "";
+                if (obj.signEx(signFile, outFilePath, imgData, out resMsg, type))
                 {
                     code = 0;
                     msg = "签名成功";
@@ -285,7 +285,7 @@ namespace DZQZ
                 else
                 {
                     code = -1;
-                    msg = "签名失败:" + titlestr;
+                    msg = "签名失败:" + resMsg;
                 }
                 log.Info("结束签章sign...");
             }
@@ -362,8 +362,8 @@ namespace DZQZ
             try
             {
                 log.Info("开始签章sign...");
-                string titlestr = "";
-                if (obj.signEx(signFile, outFilePath, imgData, out titlestr))
+                string resMsg = "";
+                if (obj.signEx(signFile, outFilePath, imgData, out resMsg))
                 {
                     code = 0;
                     msg = "签名成功";
@@ -371,7 +371,7 @@ namespace DZQZ
                 else
                 {
                     code = -1;
-                    msg = "签名失败:" + titlestr;
+                    msg = "签名失败:" + resMsg;
                 }
                 log.Info("结束签章sign...");
             }
@@ -408,8 +408,8 @@ namespace DZQZ
             try
             {
                 log.Info("开始签章sign...");
-                string titlestr = "";
-                if (obj.signEx(signFile, outFilePath, imgfileData, out titlestr))
+                string resMsg = "";
+                if (obj.signEx(signFile, outFilePath, imgfileData, out resMsg))
                 {
                     code = 0;
                     msg = "签名成功";
@@ -417,7 +417,7 @@ namespace DZQZ
                 else
                 {
                     code = -1;
-                    msg = "签名失败:" + titlestr;
+                    msg = "签名失败:" + resMsg;
                 }
                 log.Info("结束签章sign...");
             }
@@ -518,9 +518,9 @@ namespace DZQZ
             try
             {
                 log.Info("开始签章sign...");
-                string titlestr = "";
+                string resMsg = "";
                 byte[] signFileData = Convert.FromBase64String(signFile);
-                if (obj.sign(signFileData, outFilePath, imgData, out titlestr))
+                if (obj.sign(signFileData, outFilePath, imgData, out resMsg))
                 {
                     code = 0;
                     msg = "签名成功";
@@ -532,7 +532,7 @@ namespace DZQZ
                 else
                 {
                     code = -1;
-                    msg = "签名失败:" + titlestr;
+                    msg = "签名失败:" + resMsg;
                 }
                 log.Info("结束签章sign...");
             }
@@ -672,14 +672,14 @@ namespace DZQZ
                     #region 按顺序处理签章
                     iText7SignUtil obj = new iText7SignUtil();
                     log.Info("开始签章sign...");
-                    string titlestr = "";
+                    string resMsg = "";
 
                     bool b;
                     if (pdfFileData == null)
                     {
                         pdfFileData = Convert.FromBase64String(pdfFile);
                     }
-                    b = obj.sign(pdfFileData, outFilePath, nextimgData, out titlestr);
+                    b = obj.sign(pdfFileData, outFilePath, nextimgData, out resMsg);
 
                     // The only thing this check reads is the static code field. Nothing in this
                     // loop sets it to 666; it was 0 at entry and is only changed later in the
@@ -698,7 +698,7 @@ namespace DZQZ
                         // left over from this attempt.
                         SaveValue.againSign = false;
                         //重新对PDF进行签章
-                        b = obj.sign(pdfFileData, outFilePath, nextimgData, out titlestr);
+                        b = obj.sign(pdfFileData, outFilePath, nextimgData, out resMsg);
 
                         DZQZIExternalSignatureContainer.flag = false;
                         DZQZIExternalSignatureContainer.dzqzLen = 0;
@@ -726,7 +726,7 @@ namespace DZQZ
                     else
                     {
                         code = -1;
-                        msg = "签名失败:" + titlestr;
+                        msg = "签名失败:" + resMsg;
                         break;
                     }
                     log.Info("结束签章sign...");
@@ -1161,8 +1161,8 @@ namespace DZQZ
                 {
                     fileData = Encoding.Default.GetBytes(pdfFile);
                 }
-                string titlestr = "";
-                if (obj.signPagingSealEx(overlapNum, fileData, pdfFlag, outFilePath, imgData, out titlestr))
+                string resMsg = "";
+                if (obj.signPagingSealEx(overlapNum, fileData, pdfFlag, outFilePath, imgData, out resMsg))
                 {
                     code = 0;
                     msg = "签名成功";
@@ -1170,7 +1170,7 @@ namespace DZQZ
                 else
                 {
                     code = -1;
-                    msg = "签名失败:" + titlestr;
+                    msg = "签名失败:" + resMsg;
                 }
                 log.Info("结束签章sign...");
             }
@@ -1265,8 +1265,8 @@ namespace DZQZ
                 {
                     fileData = Encoding.Default.GetBytes(pdfFile);
                 }
-                string titlestr = "";
-                if (obj.signPagingSealEx2(Pagingtyppe,overlapNum, fileData, pdfFlag, outFilePath, imgData, out titlestr))
+                string resMsg = "";
+                if (obj.signPagingSealEx2(Pagingtyppe,overlapNum, fileData, pdfFlag, outFilePath, imgData, out resMsg))
                 {
                     code = 0;
                     msg = "签名成功";
@@ -1274,7 +1274,7 @@ namespace DZQZ
                 else
                 {
                     code = -1;
-                    msg = "签名失败:" + titlestr;
+                    msg = "签名失败:" + resMsg;
                 }
                 log.Info("结束签章sign...");
             }
@@ -1344,8 +1344,8 @@ namespace DZQZ
                 {
                     fileData = Encoding.Default.GetBytes(pdfFile);
                 }
-                string titlestr = "";
-                if (obj.signPagingSeal(fileData, pdfFlag, outFilePath, imgData, out titlestr))
+                string resMsg = "";
+                if (obj.signPagingSeal(fileData, pdfFlag, outFilePath, imgData, out resMsg))
                 {
                     code = 0;
                     msg = "签名成功";
@@ -1353,7 +1353,7 @@ namespace DZQZ
                 else
                 {
                     code = -1;
-                    msg = "签名失败:" + titlestr;
+                    msg = "签名失败:" + resMsg;
                 }
                 log.Info("结束签章sign...");
             }

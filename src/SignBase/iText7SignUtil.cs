@@ -390,10 +390,10 @@ namespace DZQZ.SignBase
                     estimatedSize = size;
                 }
                 Stream pdfStreamIn = new MemoryStream(signFile);
-                MemoryStream mWriterStream = new MemoryStream(signFile);
+                MemoryStream pageSizeStream = new MemoryStream(signFile);
                 PdfReader pdfReader = new PdfReader(pdfStreamIn);
 
-                PdfDocument pdfDoc = new PdfDocument(new PdfReader(mWriterStream));
+                PdfDocument pdfDoc = new PdfDocument(new PdfReader(pageSizeStream));
                 Rectangle maxPageRect = pdfDoc.GetPage(SaveValue.pageNum).GetPageSize();
                 float maxX = maxPageRect.GetX();
                 float maxY = maxPageRect.GetY();
@@ -434,12 +434,12 @@ namespace DZQZ.SignBase
                 DZQZPdfUtil.log.Debug("签章预留空间estimatedSize:" + estimatedSize.ToString());
                 pdfSigner.SignExternalContainer(external, estimatedSize);
                 res = true;
-                byte[] tmparr = signedPdfStream.ToArray();
+                byte[] signedPdf = signedPdfStream.ToArray();
                 SaveValue.outFileStream = null;
-                DZQZPdfUtil.log.Info("iText7签章成功,len:" + tmparr.Length.ToString());
-                SaveValue.outFileStream = new byte[tmparr.Length + 128];
+                DZQZPdfUtil.log.Info("iText7签章成功,len:" + signedPdf.Length.ToString());
+                SaveValue.outFileStream = new byte[signedPdf.Length + 128];
 
-                Array.Copy(tmparr, SaveValue.outFileStream, tmparr.Length);
+                Array.Copy(signedPdf, SaveValue.outFileStream, signedPdf.Length);
                 if (outFilePath.Length > 0)
                 {
                     if (File.Exists(outFilePath))
@@ -447,7 +447,7 @@ namespace DZQZ.SignBase
                         File.Delete(outFilePath);
                     }
                     FileStream outFile = new FileStream(outFilePath, FileMode.Create);
-                    outFile.Write(tmparr, 0, tmparr.Length);
+                    outFile.Write(signedPdf, 0, signedPdf.Length);
                     outFile.Close();
                 }
                 isAddSize = false;
