@@ -1186,7 +1186,7 @@ namespace DZQZ
         /// <summary>
         /// 分页盖章
         /// </summary>
-        /// <param name="Pagingtyppe">分页类型</param>
+        /// <param name="pagingType">分页类型</param>
         /// <param name="inthProv"></param>
         /// <param name="pdfFile"></param>
         /// <param name="pdfFlag"></param>
@@ -1198,7 +1198,7 @@ namespace DZQZ
         /// <param name="overlapNum">要显示印章的总页数</param>
         /// <param name="dwProvType"></param>
         /// <returns></returns>
-        public int SignaturePagingSealEx2(int Pagingtyppe,long inthProv, String pdfFile, int pdfFlag, String esFile, String outFilePath, float x, float y, int num, int overlapNum, int dwProvType = 2050)
+        public int SignaturePagingSealEx2(int pagingType,long inthProv, String pdfFile, int pdfFlag, String esFile, String outFilePath, float x, float y, int num, int overlapNum, int dwProvType = 2050)
         {
             code = 0;
             msg = "";
@@ -1212,7 +1212,7 @@ namespace DZQZ
             log.Debug("x:" + x.ToString() + "y:" + y.ToString());
             log.Debug("num:" + num.ToString());
             log.Debug("overlapNum" + overlapNum.ToString());
-            log.Debug("Pagingtyppe" + Pagingtyppe.ToString());
+            log.Debug("pagingType" + pagingType.ToString());
 
 
 
@@ -1266,7 +1266,7 @@ namespace DZQZ
                     fileData = Encoding.Default.GetBytes(pdfFile);
                 }
                 string resMsg = "";
-                if (obj.signPagingSealEx2(Pagingtyppe,overlapNum, fileData, pdfFlag, outFilePath, imgData, out resMsg))
+                if (obj.signPagingSealEx2(pagingType,overlapNum, fileData, pdfFlag, outFilePath, imgData, out resMsg))
                 {
                     code = 0;
                     msg = "签名成功";

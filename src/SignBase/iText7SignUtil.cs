@@ -534,11 +534,11 @@ namespace DZQZ.SignBase
                 PdfAcroForm form = PdfAcroForm.GetAcroForm(pdfDoc, true);
                 int totalPage = pdfDoc.GetNumberOfPages();
                 int leftSign = (totalPage - overlapNum) % (fgNum - overlapNum);
-                int allSingNum = (totalPage - overlapNum) / (fgNum - overlapNum);
+                int allSignNum = (totalPage - overlapNum) / (fgNum - overlapNum);
                 int i = 1;
                 List<byte[]> imgList = TransImageOpacity.CutImage(imgFileData, fgNum); 
                 Document document = new Document(pdfDoc);
-                for (int j = 1; j <= allSingNum; j++)
+                for (int j = 1; j <= allSignNum; j++)
                 {
                     if (j != 1)
                     {
@@ -576,7 +576,7 @@ namespace DZQZ.SignBase
                         i++;
                     }
                 }
-                if (leftSign != 0 || allSingNum == 0)
+                if (leftSign != 0 || allSignNum == 0)
                 {
                     List<byte[]> imgList2 = TransImageOpacity.CutImage(imgFileData, leftSign + overlapNum);
                     i = i - overlapNum;
@@ -673,7 +673,7 @@ namespace DZQZ.SignBase
             return res;
         }
 
-        public bool signPagingSealEx2(int Pagingtyppe, int overlapNum, byte[] pdfFile, int pdfFileFlag, string outFilePath, byte[] imgFileData, out string resMsg)
+        public bool signPagingSealEx2(int pagingType, int overlapNum, byte[] pdfFile, int pdfFileFlag, string outFilePath, byte[] imgFileData, out string resMsg)
         {
             resMsg = null;
             Boolean res = false;
@@ -714,24 +714,24 @@ namespace DZQZ.SignBase
                 PdfAcroForm form = PdfAcroForm.GetAcroForm(pdfDoc, true);
                 int totalPage = pdfDoc.GetNumberOfPages();
                 int leftSign = (totalPage - overlapNum) % (fgNum - overlapNum);
-                int allSingNum = (totalPage - overlapNum) / (fgNum - overlapNum);
+                int allSignNum = (totalPage - overlapNum) / (fgNum - overlapNum);
                 int i = 1;
                 int j = 1;
-                if (Pagingtyppe != 0)
+                if (pagingType != 0)
                 {
                     int sealNum = totalPage % 2 + totalPage / 2;
                     if(sealNum < fgNum)
                     {
                         fgNum = sealNum;
                     }
-                    if(allSingNum != 1)
+                    if(allSignNum != 1)
                     {
-                        allSingNum = allSingNum / 2;
+                        allSignNum = allSignNum / 2;
                     }
                     
                     
                 }
-                if (Pagingtyppe == 2)
+                if (pagingType == 2)
                 {
                     i = 2;
                     j = 2;
@@ -747,7 +747,7 @@ namespace DZQZ.SignBase
                 Document document = new Document(pdfDoc);
                 string date = "_" + System.DateTime.Now.ToString("yyyy-MM-dd h:mm:ss:");
                 DZQZPdfUtil.log.Info("签名域时间为："+ date);
-                for (int len = 1; len <= allSingNum; len++)
+                for (int len = 1; len <= allSignNum; len++)
                 {
                     if (len != 1)
                     {
@@ -787,7 +787,7 @@ namespace DZQZ.SignBase
                         {
                             form.AddField(signature, pdfDoc.GetPage(i));
                         }
-                        if (Pagingtyppe == 0)
+                        if (pagingType == 0)
                         {
                             i++;
                         }
@@ -798,9 +798,9 @@ namespace DZQZ.SignBase
 
                     }
                 }
-                if((leftSign != 0 || allSingNum == 0) && i <= totalPage)
+                if((leftSign != 0 || allSignNum == 0) && i <= totalPage)
                 {
-                    if(Pagingtyppe != 0)
+                    if(pagingType != 0)
                     {
                         leftSign = (leftSign % 2 + leftSign / 2);
                     }
@@ -833,7 +833,7 @@ namespace DZQZ.SignBase
                         {
                             form.AddField(signature, pdfDoc.GetPage(i));
                         }
-                        if (Pagingtyppe == 0)
+                        if (pagingType == 0)
                         {
                             i++;
                         }
@@ -856,7 +856,7 @@ namespace DZQZ.SignBase
                 {
                     fnameList.Add("qfSignature" + n.ToString() + date);
                     DZQZPdfUtil.log.Info("签名域名称为： qfSignature" + n.ToString() + date);
-                    if (Pagingtyppe == 0)
+                    if (pagingType == 0)
                     {
                         n++;
                     }
@@ -958,11 +958,11 @@ namespace DZQZ.SignBase
                 PdfAcroForm form = PdfAcroForm.GetAcroForm(pdfDoc, true);
                 int totalPage = pdfDoc.GetNumberOfPages();
                 int leftSign = totalPage % fgNum;
-                int allSingNum = totalPage / fgNum;
+                int allSignNum = totalPage / fgNum;
                 int i = 1;
                 List<byte[]> imgList = TransImageOpacity.CutImage(imgFileData, fgNum); 
                 Document document = new Document(pdfDoc);
-                for (int j = 1; j <= allSingNum; j++)
+                for (int j = 1; j <= allSignNum; j++)
                 {
                     for (int k = 0; k < imgList.Count; k++)
                     {
@@ -1124,12 +1124,12 @@ namespace DZQZ.SignBase
                 PdfAcroForm form = PdfAcroForm.GetAcroForm(pdfDoc, true);
                 int totalPage = pdfDoc.GetNumberOfPages();
                 int leftSign = totalPage % fgNum;
-                int allSingNum = totalPage / fgNum;
+                int allSignNum = totalPage / fgNum;
                 int i = 1;
                 List<byte[]> imgList = TransImageOpacity.CutImage(imgFileData, fgNum);
-                for (int j = 1; j <= allSingNum + (leftSign != 0 ? 1 : 0); j++)
+                for (int j = 1; j <= allSignNum + (leftSign != 0 ? 1 : 0); j++)
                 {
-                    if (j > allSingNum)
+                    if (j > allSignNum)
                     {
                         imgList = TransImageOpacity.CutImage(imgFileData, leftSign);
                     }
