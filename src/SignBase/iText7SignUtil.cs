@@ -60,6 +60,10 @@ namespace DZQZ.SignBase
                 float y = SaveValue.y;
                 float imgHeight = imageData.GetHeight();
                 float imgWidth = imageData.GetWidth();
+                float dx = imageData.GetDpiX();
+                float dy = imageData.GetDpiY();
+                imgHeight = imageData.GetHeight();
+                imgWidth = imageData.GetWidth();
                 if (imgHeight < 60)
                 {
                     imgHeight = 30;
@@ -417,6 +421,10 @@ namespace DZQZ.SignBase
                 float y = SaveValue.y;
                 float imgHeight = imgData.GetHeight();
                 float imgWidth = imgData.GetWidth();
+                float dx = imgData.GetDpiX();
+                float dy = imgData.GetDpiY();
+                imgHeight = imgData.GetHeight();
+                imgWidth = imgData.GetWidth();
                 if (imgHeight < 60)
                 {
                     imgHeight = 30;
